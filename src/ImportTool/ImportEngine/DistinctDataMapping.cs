@@ -1,0 +1,63 @@
+using System.Collections.Generic;
+using System.Data;
+
+namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
+{
+    public class DistinctDataMapping
+    {
+        private readonly Dictionary<string, object> _keys = new Dictionary<string, object>();
+        public DistinctDataMapping(DataRow rowData, string[] columns)
+        {
+            foreach (var column in columns)
+            {
+                if (rowData.Table.Columns.Contains(column) && !_keys.ContainsKey(column))
+                {
+                    _keys.Add(column, rowData[column]);
+                }
+            }
+        }
+
+        public DistinctDataMapping(Dictionary<string, object> ameliaRowData, string[] columns)
+        {
+            foreach (var column in columns)
+            {
+                if (ameliaRowData.ContainsKey(column) && !_keys.ContainsKey(column))
+                {
+                    _keys.Add(column, ameliaRowData[column]);
+                }
+            }
+        }
+
+        public Dictionary<string, object> Key
+        {
+            get { return _keys; }
+        }
+
+        public override int GetHashCode()
+        {
+            var hashCode = 0;
+            foreach (var kvp in _keys)
+            {
+                hashCode += (kvp.Value).GetHashCode()*10000;
+            }
+            return hashCode;
+        }
+
+        public override bool Equals(object obj)
+        {
+            var tmp = obj as DistinctDataMapping;
+            if (tmp == null) return false;
+            var isEqual = true;
+            foreach (var kv in tmp.Key)
+            {
+                if (!_keys.ContainsKey(kv.Key) || !(_keys[kv.Key].Equals(kv.Value)))
+                {
+                    isEqual = false;
+                    break;
+                }
+            }
+
+            return isEqual;
+        }
+    }
+}
