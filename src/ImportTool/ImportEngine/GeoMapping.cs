@@ -130,10 +130,10 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 		/// <param name="target">The target.</param>
 		public void Initialize(ADataTable source, ADataTable target)
 		{
-			// Messages from an earlier run are dropped, but variable bindings in
-			// _expVariableToColumnNumberDictionary are not cleared, so calling this twice adds the
-			// same expression key again and throws.
+			// Messages and variable bindings from an earlier run are dropped, so calling this
+			// again binds each expression afresh.
 			_validationMsg.Clear();
+			_expVariableToColumnNumberDictionary.Clear();
 			InitializeSource(source);
 		}
 
@@ -592,7 +592,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 								var targetColumn = keyValuePair.Key;
 								var sourceCol = _FindSrc(targetColumn);
 
-								sMsg = string.Format(Resources.GeoMapping_convert_failed, tableName, Resources.GeoMapping_type_is_mismatched);
+								sMsg = string.Format(Resources.GeoMapping_convert_failed, sourceCol, tableName, Resources.GeoMapping_type_is_mismatched);
 							}
 						}
 						else
@@ -600,7 +600,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 							var targetColumn = keyValuePair.Key;
 							var sourceCol = _FindSrc(targetColumn);
 
-							sMsg = string.Format(Resources.GeoMapping_convert_failed, tableName, Resources.GeoMapping_GeoX_can_t_be_empty);
+							sMsg = string.Format(Resources.GeoMapping_convert_failed, sourceCol, tableName, Resources.GeoMapping_GeoX_can_t_be_empty);
 						}
 						if (!string.IsNullOrEmpty(sMsg))
 						{
@@ -674,7 +674,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 								var targetColumn = keyValuePair.Key;
 								var sourceCol = _FindSrc(targetColumn);
 
-								sMsg = string.Format(Resources.GeoMapping_convert_failed, tableName, Resources.GeoMapping_type_is_mismatched);
+								sMsg = string.Format(Resources.GeoMapping_convert_failed, sourceCol, tableName, Resources.GeoMapping_type_is_mismatched);
 							}
 						}
 						else
@@ -682,7 +682,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 							var targetColumn = keyValuePair.Key;
 							var sourceCol = _FindSrc(targetColumn);
 
-							sMsg = string.Format(Resources.GeoMapping_convert_failed, tableName, Resources.GeoMapping_GeoX_can_t_be_empty);
+							sMsg = string.Format(Resources.GeoMapping_convert_failed, sourceCol, tableName, Resources.GeoMapping_GeoX_can_t_be_empty);
 						}
 
 						if (!string.IsNullOrEmpty(sMsg))

@@ -418,7 +418,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                         bool hadValue = mapValue != null && dataMuids.Contains(mapValue);
                         //Write to replace, but dataRow not exit,Then this row should be skipped
                         if (!hadValue && TransferMode == TransferMode.Replace ||
-                            hadValue && TransferMode == TransferMode.Add && dataMuidSet.Contains(mapValue))
+                            hadValue && TransferMode == TransferMode.Append && dataMuidSet.Contains(mapValue))
                         {
                             //record the row that has been handled.
                             OnRowDataHandled(SourceTableName, i, totalRowCount);
@@ -581,7 +581,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
             if (_primaryMapping == null)
             {
                 //Now for import engine, if the user don't set the primary mapping,just ignore it and just insert new rows.
-                if ((isImporting && TransferMode != TransferMode.Add))
+                if ((isImporting && TransferMode != TransferMode.Append))
                 {
                     throw new Exception("The primary key mapping is not specified.");
                 }
@@ -1064,7 +1064,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
             IMUTable targetTable = dataSourceTarget.GetCSTable(TargetTableName);
             DataTable sourceTable = dataSetSource.Tables[SourceTableName];
             //check primary mapping
-            if (_primaryMapping == null && TransferMode != TransferMode.Add)
+            if (_primaryMapping == null && TransferMode != TransferMode.Append)
             {
                 _validationMsg.Add(new ValidationMessage(MsgPriority.Error,
                     string.Format(Resources.MappingGroup_mapping_PrimaryKey_Miss, this.TargetTableName)));

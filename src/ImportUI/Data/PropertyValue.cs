@@ -135,7 +135,7 @@ namespace LANNOLOR.Amelia.Tools.ImportUI.Data
         {
             get
             {
-                object s;
+                object s = null;
                 // A null name returns null instead of reaching TryGetValue, which would throw on a
                 // null key.
                 var v = extensionProp != null && this.TableNodeProperties.TryGetValue(extensionProp, out s);

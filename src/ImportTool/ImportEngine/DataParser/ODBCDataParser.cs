@@ -22,7 +22,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.DataParser
             // An unrecognised extension gives an empty name, so the path points at the template
             // folder itself and ParseData then reports the config file as missing.
             var cfgName = _GetDefaultPfsConfigFile(odbcFilePath) ;
-            _cfgPath = Path.Combine(LANNOLORConfigFiles.GetInstallationRoot(),@"MIKE Zero\Templates\MIKE URBAN\"+cfgName);
+            _cfgPath = Path.Combine(LANNOLORConfigFiles.GetInstallationRoot(), "MIKE Zero", "Templates", "MIKE URBAN", cfgName);
         }
         private string _GetDefaultPfsConfigFile(string filePath)
         {

@@ -27,7 +27,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.DataParser
             // replace it with a .pfs file next to the XML when one exists.
             _filePath = xmlFilePath;
             // We can set this from UI, here we just hard code it.  MIKE ZERO/Templates/MIKE URBAN/IsybauConfig.pfs
-            _cfgPath = Path.Combine(LANNOLORConfigFiles.GetInstallationRoot(), @"MIKE Zero\Templates\MIKE URBAN\IsybauConfig.pfs");
+            _cfgPath = Path.Combine(LANNOLORConfigFiles.GetInstallationRoot(), "MIKE Zero", "Templates", "MIKE URBAN", "IsybauConfig.pfs");
         }
 
         public System.Data.DataSet ParseData()
