@@ -204,8 +204,8 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
         /// </summary>
         private void _PostHandleRenamedMuid()
         {
-            // The node table is found only so its data source can be reached; the updates
-            // themselves are applied to the link tables.
+            // The node table's renamed MUIDs are written into the link tables that reference
+            // nodes.
             IMSMNodeTable smNodeTable = null;
             //if Nodes table has been renamed, we need to post-update the changed MUIDs.
             foreach (KeyValuePair<IMUTable, Dictionary<string, string>> renamedMuids in _tableMuidRenamedCache)
@@ -220,31 +220,30 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 
             if (smNodeTable != null)
             {
-                foreach (var tableMuids in _tableMuidRenamedCache)
+                var nodeMuids = _tableMuidRenamedCache[(IMUTable)smNodeTable];
+                foreach (var fromTolinkGroup in _mappingGroups)
                 {
-                    if (tableMuids.Key is IMUFromToNodesTable)
+                    if (((IMUTable)smNodeTable).DataTables.GetCSTable(fromTolinkGroup.TargetTableName) is IMUFromToNodesTable)
                     {
-                        var fromTolinkGroup = _mappingGroups.Find(x => x.TargetTableName == tableMuids.Key.TableName);
-                        if (fromTolinkGroup != null)
                         {
                             var fromMapping = fromTolinkGroup.Mappings.Find(x => x.TargetColumn == "_FromNodeID");
                             if (fromMapping != null)
                             {
-                                foreach (var muidpair in tableMuids.Value)
+                                foreach (var muidpair in nodeMuids)
                                 {
                                     // The old value is passed as a "column=value" condition, so
                                     // only rows that still hold the old MUID are changed.
                                     var oldValue = string.Format("_FromNodeID={0}", muidpair.Key);
-                                    ((BaseDataSource)((IMUTable)smNodeTable).DataTables.DataSource).UpdateStringsWhere(tableMuids.Key.TableName, "_FromNodeID", muidpair.Value, oldValue, null);
+                                    ((BaseDataSource)((IMUTable)smNodeTable).DataTables.DataSource).UpdateStringsWhere(fromTolinkGroup.TargetTableName, "_FromNodeID", muidpair.Value, oldValue, null);
                                 }
                             }
                             var toMapping = fromTolinkGroup.Mappings.Find(x => x.TargetColumn == "_ToNodeID");
                             if (toMapping != null)
                             {
-                                foreach (var muidpair in tableMuids.Value)
+                                foreach (var muidpair in nodeMuids)
                                 {
                                     var oldValue = string.Format("_ToNodeID={0}", muidpair.Key);
-                                    ((BaseDataSource)((IMUTable)smNodeTable).DataTables.DataSource).UpdateStringsWhere(tableMuids.Key.TableName, "_ToNodeID", muidpair.Value, oldValue, null);
+                                    ((BaseDataSource)((IMUTable)smNodeTable).DataTables.DataSource).UpdateStringsWhere(fromTolinkGroup.TargetTableName, "_ToNodeID", muidpair.Value, oldValue, null);
                                 }
                             }
                         }

@@ -437,8 +437,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                             var s = string.Format("({0}, {1})", keyvaluePair.Key, keyvaluePair.Value);
                             sbDomain.Append(s).Append(",");
                         }
-                        strError += string.Format(Resources.Mapping_Domain_Invalid, _sourceColumn,
-                            sourceRow.Table.TableName, sbDomain.ToString().TrimEnd(','));
+                        strError += string.Format(Resources.Mapping_Domain_Invalid, sbDomain.ToString().TrimEnd(','));
                     }
                     else if (columnDef.StatusCodeType > -1)
                     {
@@ -449,8 +448,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                             var s = string.Format("({0}, {1})", kvp.Key, kvp.Value);
                             sbStatusCodes.Append(s).Append(",");
                         }
-                        strError += string.Format(Resources.Mapping_StatusCode_Range, _sourceColumn,
-                            sourceRow.Table.TableName, sbStatusCodes.ToString().TrimEnd(','));
+                        strError += string.Format(Resources.Mapping_StatusCode_Range, sbStatusCodes.ToString().TrimEnd(','));
                     }
                 }
 
