@@ -166,7 +166,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
         }
 
         /// <summary>
-        /// The _GetCoordinateSourceValue
+        /// The _GetCoordinateSourceValue; a row without geometry gives no values
         /// </summary>
         /// <param name="table">The table<see cref="IMUTable"/></param>
         /// <param name="geoData">The geoData<see cref="byte[]"/></param>
@@ -174,7 +174,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
         private Dictionary<string, double> _GetCoordinateSourceValue(IMUTable table, byte[] geoData)
         {
             Dictionary<string, double> values = new Dictionary<string, double>();
-            if (!(table is IMUGeomTable))
+            if (!(table is IMUGeomTable) || geoData == null)
             {
                 return values;
             }
