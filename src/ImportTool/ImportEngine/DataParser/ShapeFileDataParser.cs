@@ -32,7 +32,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.DataParser
             var ds = new DataSet();
 
             var shapefileRepository = new ShapefileRepository(_shapeFilePath);
-            var prjFile = Path.ChangeExtension(_shapeFilePath, "PRJ");
+            var prjFile = Path.ChangeExtension(_shapeFilePath, "prj");
             // A missing PRJ file gives an empty projection, which disables reprojection.
             var orgProj = File.Exists(prjFile) ? File.ReadAllText(prjFile) : string.Empty;
             PrjProjection converter = null;
