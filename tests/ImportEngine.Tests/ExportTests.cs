@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using LANNOLOR.Amelia.DataModule.Services.DataTables;
 using LANNOLOR.Amelia.Tools.ImportTool.ImportEngine;
+using LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.DataParser;
 using LANNOLOR.Amelia.Tools.ImportUI.Data;
 using Xunit;
 using static ImportEngine.Tests.ConvertTests;
@@ -16,11 +17,13 @@ namespace ImportEngine.Tests
     /// </summary>
     public class ExportTests : IDisposable
     {
-        private readonly string _path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".sqlite");
+        private readonly string _dir = Directory.CreateTempSubdirectory().FullName;
+        private readonly string _path;
         private readonly ModelDatabase _model;
 
         public ExportTests()
         {
+            _path = Path.Combine(_dir, "model.sqlite");
             _model = new ModelDatabase(_path);
             var nodes = ImportTests.Source(("Nodes", new[] { "ID", "D", "X", "Y" },
                 new[] { new object[] { "N1", 1.0, 0.0, 0.0 }, new object[] { "N2", 2.0, 10.0, 0.0 } }));
@@ -30,7 +33,7 @@ namespace ImportEngine.Tests
         public void Dispose()
         {
             _model.Dispose();
-            File.Delete(_path);
+            Directory.Delete(_dir, true);
         }
 
         private Converter _Run(DataSet source, params TableFieldsDefinition[] tables)
@@ -63,6 +66,22 @@ namespace ImportEngine.Tests
             Assert.Equal(new object[] { "N1", 1.0, 0.0, 0.0, "N2", 2.0, 10.0, 0.0 }, table.Rows.Cast<DataRow>().SelectMany(r => r.ItemArray));
             var row = Assert.Single(wkt.Rows.Cast<DataRow>());
             Assert.Equal(new object[] { "N2", "POINT (10 0)" }, row.ItemArray);
+        }
+
+        [Fact]
+        public void ExportedDataSetSavesAsShapefileAndWorkbook()
+        {
+            var table = _Export(null, Field("MUID", "MUID"), Field("Diameter", "Size"), Field("geometry", "geometry"));
+            var shp = Path.ChangeExtension(_path, "shp");
+            var xlsx = Path.ChangeExtension(_path, "xlsx");
+
+            new ShapeFileDataParser(shp, null).SaveData(table.DataSet);
+            new SpreadsheetParser(xlsx).SaveData(table.DataSet);
+
+            var fromShp = new ShapeFileDataParser(shp, null).ParseData().Tables[0];
+            var fromXlsx = new SpreadsheetParser(xlsx).ParseData().Tables["Out"];
+            Assert.Equal(new object[] { "N2", 2.0, "POINT (10 0)" }, fromShp.Rows[1].ItemArray);
+            Assert.Equal(new object[] { "N2", 2.0, "POINT (10 0)" }, fromXlsx.Rows[1].ItemArray);
         }
 
         [Fact]
