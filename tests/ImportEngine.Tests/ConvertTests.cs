@@ -184,6 +184,8 @@ namespace ImportEngine.Tests
             yield return new object[] { "distinct", new[] { Field("ID", "MUID") }, "Distinct expression: " };
             yield return new object[] { null, new[] { Field("X", "X") }, "All fields GeoX/GeoY should be specified mapping." };
             yield return new object[] { null, new[] { Field("X", "FromX"), Field("Y", "FromY"), Field("Depth", "ToX") }, "All fields StartX/StartY/EndX/EndY should be specified mapping." };
+            yield return new object[] { null, new[] { Field("ID", "MUID"), Field("Name", "geometry") }, "is not a valid Well-known text" };
+            yield return new object[] { "table", new[] { Field("ID", "MUID") }, "Caught exception while mapping source to target table for table \"Missing\"" };
             yield return new object[] { "empty", new[] { Field("X", "X"), Field("Y", "Y") }, "Filed:X, Table:Nodes, Value'row ('{0}') GeoX/'{1}' and GeoY/'{2}' can't be empty'." };
         }
 
@@ -202,6 +204,8 @@ namespace ImportEngine.Tests
                 group.SortExpression = "Nope DESC";
             if (change == "distinct")
                 group.DistinctExpression = "Nope";
+            if (change == "table")
+                group.SourceTableName = "Missing";
 
             var ok = converter.Validation(new ADataSet { Data = ds }, new ADataSet { Data = new DataSet() }, out var messages);
 

@@ -636,7 +636,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 					}
 					catch (Exception)
 					{
-						var msg = string.Format(Resources.GeoMapping_convert_failed2, tableName, Resources.GeoMapping_Well_known_text_is_not_valid);
+						var msg = string.Format(Resources.GeoMapping_convert_failed2, geometryValueAll.Keys.First(), null, tableName, Resources.GeoMapping_Well_known_text_is_not_valid, geometryValueAll.Values.First());
 						var vm = new ValidationMessage(MsgPriority.Error, msg, sourceRow.Table.TableName, "Geometry");
 						_AddValidationMessage(vm, null);
 					}
@@ -731,7 +731,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 					}
 					catch (Exception)
 					{
-						var msg = string.Format(Resources.GeoMapping_convert_failed2, tableName, Resources.GeoMapping_Well_known_text_is_not_valid);
+						var msg = string.Format(Resources.GeoMapping_convert_failed2, geometryValueAll.Keys.First(), muid, tableName, Resources.GeoMapping_Well_known_text_is_not_valid, geometryValueAll.Values.First());
 						var vm = new ValidationMessage(MsgPriority.Error, msg, sourceRow.Table.TableName, "Geometry");
 						_AddValidationMessage(vm, muid);
 					}

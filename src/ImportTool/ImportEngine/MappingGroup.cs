@@ -819,7 +819,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
             if (sourceTable == null)
             {
                 _validationMsg.Add(new ValidationMessage(MsgPriority.Error,
-                    string.Format(Resources.MappingGroup_Table_MappingError)));
+                    string.Format(Resources.MappingGroup_Table_MappingError, SourceTableName, TargetTableName)));
                 return;
             }
             bool result = true;
@@ -1081,7 +1081,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
             if (sourceTable == null || targetTable == null)
             {
                 _validationMsg.Add(new ValidationMessage(MsgPriority.Error,
-                    string.Format(Resources.MappingGroup_Table_MappingError)));
+                    string.Format(Resources.MappingGroup_Table_MappingError, SourceTableName, TargetTableName)));
                 return;
             }
             bool result = true;
