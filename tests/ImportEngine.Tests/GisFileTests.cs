@@ -37,7 +37,7 @@ namespace ImportEngine.Tests
             return dt;
         }
 
-        private static DataSet _Set(params DataTable[] tables)
+        internal static DataSet Set(params DataTable[] tables)
         {
             var ds = new DataSet();
             foreach (var t in tables)
@@ -45,7 +45,7 @@ namespace ImportEngine.Tests
             return ds;
         }
 
-        private static object[][] _Rows(DataTable table)
+        internal static object[][] Rows(DataTable table)
         {
             return table.Rows.Cast<DataRow>().Select(r => r.ItemArray).ToArray();
         }
@@ -60,10 +60,10 @@ namespace ImportEngine.Tests
             var path = Path.Combine(_dir, "data.shp");
             var table = Attributes("data", (first, 0, 0), (second, 0, 0));
 
-            new ShapeFileDataParser(path, null).SaveData(_Set(table));
+            new ShapeFileDataParser(path, null).SaveData(Set(table));
             var read = new ShapeFileDataParser(path, null).ParseData().Tables["data"];
 
-            Assert.Equal(_Rows(table), _Rows(read));
+            Assert.Equal(Rows(table), Rows(read));
             Assert.Equal(new[] { typeof(string), typeof(double), typeof(int), typeof(DateTime), typeof(string) }, read.Columns.Cast<DataColumn>().Select(c => c.DataType));
         }
 
@@ -79,8 +79,8 @@ namespace ImportEngine.Tests
                 links.Columns.Add(c, typeof(double));
             links.Rows.Add(0.0, 1.0, 2.0, 3.0);
 
-            new ShapeFileDataParser(Path.Combine(_dir, "p.shp"), null).SaveData(_Set(points));
-            new ShapeFileDataParser(Path.Combine(_dir, "l.shp"), null).SaveData(_Set(links));
+            new ShapeFileDataParser(Path.Combine(_dir, "p.shp"), null).SaveData(Set(points));
+            new ShapeFileDataParser(Path.Combine(_dir, "l.shp"), null).SaveData(Set(links));
 
             Assert.Equal("POINT (1 2)", new ShapeFileDataParser(Path.Combine(_dir, "p.shp"), null).ParseData().Tables[0].Rows[0]["geometry"]);
             Assert.Equal("LINESTRING (0 1, 2 3)", new ShapeFileDataParser(Path.Combine(_dir, "l.shp"), null).ParseData().Tables[0].Rows[0]["geometry"]);
@@ -91,7 +91,7 @@ namespace ImportEngine.Tests
         {
             var path = Path.Combine(_dir, "geo.shp");
             var wgs84 = GeographicCoordinateSystem.WGS84.WKT;
-            new ShapeFileDataParser(path, wgs84).SaveData(_Set(Attributes("geo", ("POINT (10 50)", 0, 0))));
+            new ShapeFileDataParser(path, wgs84).SaveData(Set(Attributes("geo", ("POINT (10 50)", 0, 0))));
 
             Assert.Equal(wgs84, File.ReadAllText(Path.ChangeExtension(path, "prj")));
             Assert.Equal("POINT (10 50)", new ShapeFileDataParser(path, wgs84).ParseData().Tables[0].Rows[0]["geometry"]);
@@ -117,12 +117,12 @@ namespace ImportEngine.Tests
             var nodes = Attributes("Nodes", ("POINT (1 2)", 0, 0));
             var pipes = Attributes("Pipes", ("LINESTRING (0 0, 1 1)", 0, 0), ("LINESTRING (1 1, 2 0)", 0, 0));
 
-            new GeoDatabaseDataParser(path).SaveData(_Set(nodes, pipes));
+            new GeoDatabaseDataParser(path).SaveData(Set(nodes, pipes));
             var read = new GeoDatabaseDataParser(path).ParseData();
 
             Assert.Equal(new[] { "Nodes", "Pipes" }, read.Tables.Cast<DataTable>().Select(t => t.TableName));
-            Assert.Equal(_Rows(nodes), _Rows(read.Tables["Nodes"]));
-            Assert.Equal(_Rows(pipes), _Rows(read.Tables["Pipes"]));
+            Assert.Equal(Rows(nodes), Rows(read.Tables["Nodes"]));
+            Assert.Equal(Rows(pipes), Rows(read.Tables["Pipes"]));
         }
 
         [Fact]

@@ -8,6 +8,7 @@ using LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.DataParser;
 using LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.Properties;
 using Microsoft.Data.Sqlite;
 using Xunit;
+using static ImportEngine.Tests.GisFileTests;
 
 namespace ImportEngine.Tests
 {
@@ -36,16 +37,6 @@ namespace ImportEngine.Tests
             return dt;
         }
 
-        private static DataSet _Set(params DataTable[] tables)
-        {
-            var ds = new DataSet();
-            foreach (var t in tables)
-                ds.Tables.Add(t);
-            return ds;
-        }
-
-        private static object[][] _Rows(DataTable table) => table.Rows.Cast<DataRow>().Select(r => r.ItemArray).ToArray();
-
         [Fact]
         public void WorkbookSheetsBecomeTablesTypedByTheirHeaders()
         {
@@ -71,7 +62,7 @@ namespace ImportEngine.Tests
             var table = Assert.Single(ds.Tables.Cast<DataTable>());
             Assert.Equal(new[] { "Id (string)", "Depth", "Note" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
             Assert.Equal(new[] { typeof(string), typeof(object), typeof(object) }, table.Columns.Cast<DataColumn>().Select(c => c.DataType));
-            Assert.Equal(new[] { new object[] { "7", 1.5, DBNull.Value }, new object[] { "N2", DBNull.Value, "x" } }, _Rows(table));
+            Assert.Equal(new[] { new object[] { "7", 1.5, DBNull.Value }, new object[] { "N2", DBNull.Value, "x" } }, Rows(table));
             Assert.Null(new SpreadsheetParser(_File("none.xlsx")).ParseData());
         }
 
@@ -80,11 +71,11 @@ namespace ImportEngine.Tests
         {
             var path = _File("out.xlsx");
 
-            new SpreadsheetParser(path).SaveData(_Set(_Table("Nodes"), _Table("Links")));
+            new SpreadsheetParser(path).SaveData(Set(_Table("Nodes"), _Table("Links")));
             var read = new SpreadsheetParser(path).ParseData();
 
             Assert.Equal(new[] { "Nodes", "Links" }, read.Tables.Cast<DataTable>().Select(t => t.TableName));
-            Assert.Equal(_Rows(_Table("Nodes")), _Rows(read.Tables["Links"]));
+            Assert.Equal(Rows(_Table("Nodes")), Rows(read.Tables["Links"]));
         }
 
         [Fact]
@@ -101,13 +92,13 @@ namespace ImportEngine.Tests
             File.WriteAllText(_File("data.pfs"), "[ODBCConfiguration]\n   TemplateFile = 'data.sqlite'\n   [Tables]\n      Table = 'Pipes'\n   EndSect\nEndSect\n");
 
             var read = new ODBCDataParser(path).ParseData();
-            Assert.Equal(_Rows(_Table("x")), _Rows(Assert.Single(read.Tables.Cast<DataTable>())));
+            Assert.Equal(Rows(_Table("x")), Rows(Assert.Single(read.Tables.Cast<DataTable>())));
 
             var saved = _File("saved.sqlite");
-            new ODBCDataParser(saved).SaveData(_Set(_Table("msm_Node"), _Table("msm_Link")));
+            new ODBCDataParser(saved).SaveData(Set(_Table("msm_Node"), _Table("msm_Link")));
             var back = new ODBCDataParser(saved).ParseData();
-            Assert.Equal(_Rows(_Table("x")), _Rows(back.Tables["msm_Node"]));
-            Assert.Equal(_Rows(_Table("x")), _Rows(back.Tables["msm_Link"]));
+            Assert.Equal(Rows(_Table("x")), Rows(back.Tables["msm_Node"]));
+            Assert.Equal(Rows(_Table("x")), Rows(back.Tables["msm_Link"]));
         }
 
         [Fact]
@@ -115,10 +106,10 @@ namespace ImportEngine.Tests
         {
             var saved = _File("saved.xlsx");
 
-            new ODBCDataParser(saved).SaveData(_Set(_Table("msm_Node"), _Table("msm_Link")));
+            new ODBCDataParser(saved).SaveData(Set(_Table("msm_Node"), _Table("msm_Link")));
             var back = new ODBCDataParser(saved).ParseData();
 
-            Assert.Equal(_Rows(_Table("x")), _Rows(back.Tables["msm_Link"]));
+            Assert.Equal(Rows(_Table("x")), Rows(back.Tables["msm_Link"]));
             Assert.Equal(typeof(double), back.Tables["msm_Node"].Columns["Diameter"].DataType);
         }
 
@@ -174,14 +165,14 @@ namespace ImportEngine.Tests
             var ds = new XMLFileDataParser(path).ParseData();
             var manholes = ds.Tables["Manholes"];
             Assert.Equal(new[] { typeof(string), typeof(double), typeof(double), typeof(string) }, manholes.Columns.Cast<DataColumn>().Select(c => c.DataType));
-            Assert.Equal(new[] { new object[] { "M1", 10.5, DBNull.Value, "POINT (1 2)" }, new object[] { "M2", 11.0, 2.5, "POINT (3 4)" } }, _Rows(manholes));
+            Assert.Equal(new[] { new object[] { "M1", 10.5, DBNull.Value, "POINT (1 2)" }, new object[] { "M2", 11.0, 2.5, "POINT (3 4)" } }, Rows(manholes));
             Assert.Equal(new object[] { "P1", "M1", "M2", 0.3, "LINESTRING (1 2, 3 4)" }, ds.Tables["Pipes"].Rows[0].ItemArray);
 
             var copy = _File("copy.xml");
             new XMLFileDataParser(copy).SaveData(ds);
             var back = new XMLFileDataParser(copy).ParseData();
-            Assert.Equal(_Rows(manholes), _Rows(back.Tables["Manholes"]));
-            Assert.Equal(_Rows(ds.Tables["Pipes"]), _Rows(back.Tables["Pipes"]));
+            Assert.Equal(Rows(manholes), Rows(back.Tables["Manholes"]));
+            Assert.Equal(Rows(ds.Tables["Pipes"]), Rows(back.Tables["Pipes"]));
         }
 
         [Fact]
