@@ -185,6 +185,7 @@ namespace ImportEngine.Tests
             yield return new object[] { null, new[] { Field("X", "X") }, "All fields GeoX/GeoY should be specified mapping." };
             yield return new object[] { null, new[] { Field("X", "FromX"), Field("Y", "FromY"), Field("Depth", "ToX") }, "All fields StartX/StartY/EndX/EndY should be specified mapping." };
             yield return new object[] { null, new[] { Field("ID", "MUID"), Field("Name", "geometry") }, "is not a valid Well-known text" };
+            yield return new object[] { null, new[] { Field("Name", "geometry"), Field("X", "X") }, "Source table validator in table \"Out\" caused exception: geometry, X" };
             yield return new object[] { "table", new[] { Field("ID", "MUID") }, "Caught exception while mapping source to target table for table \"Missing\"" };
             yield return new object[] { "empty", new[] { Field("X", "X"), Field("Y", "Y") }, "Filed:X, Table:Nodes, Value'row ('{0}') GeoX/'{1}' and GeoY/'{2}' can't be empty'." };
         }

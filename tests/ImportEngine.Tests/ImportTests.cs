@@ -199,6 +199,8 @@ namespace ImportEngine.Tests
                 string.Format(Resources.Mapping_Expression_is_not_valid, "Depth +", "Nodes"), MsgPriority.Error };
             yield return new object[] { new[] { ok }, Table("Nodes", "msm_Node", Field("ID", "MUID"), Field("ID", "geometry")), null, MsgPriority.Error };
             yield return new object[] { new[] { ok }, Table("Nodes", "msm_Node", Field("ID", "MUID"), Field("Type", "geometry")), "is not a valid Well-known text", MsgPriority.Error };
+            yield return new object[] { new[] { ok }, Table("Nodes", "msm_Node", Field("ID", "MUID"), Field("Type", "geometry"), Field("X", "X")),
+                "Source table validator in table \"msm_Node\" caused exception: geometry, X", MsgPriority.Error };
             yield return new object[] { new[] { ok }, Table("Nodes", "msm_Nodes", Field("ID", "MUID")),
                 string.Format(Resources.MappingGroup_Table_MappingError, "Nodes", "msm_Nodes"), MsgPriority.Error };
         }

@@ -912,7 +912,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                     if (GeometryMapping.SrcTargetCoordinateMappings.Count > 1)
                     {
                         string mappingErrorMsg =
-                            string.Format(Resources.MappingGroup_Target_table_mapping_error, TargetTableName);
+                            string.Format(Resources.MappingGroup_Target_table_mapping_error, TargetTableName, string.Join(", ", GeometryMapping.SrcTargetCoordinateMappings.Values));
                         _validationMsg.Add(new ValidationMessage(MsgPriority.Error, mappingErrorMsg));
                     }
                 }
@@ -1191,7 +1191,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                         {
                             result = false;
                             string mappingErrorMsg = String.Format(
-                                Resources.MappingGroup_Target_table_mapping_error, this.TargetTableName);
+                                Resources.MappingGroup_Target_table_mapping_error, this.TargetTableName, string.Join(", ", GeometryMapping.SrcTargetCoordinateMappings.Values));
                             _validationMsg.Add(new ValidationMessage(MsgPriority.Error,mappingErrorMsg));
                         }
                     }
@@ -1268,7 +1268,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                 if (hasCoordinateMapping)
                 {
                     string mappingErrorMsg = string.Format(
-                        Resources.MappingGroup_Target_table_mapping_error, this.TargetTableName);
+                        Resources.MappingGroup_Target_table_mapping_error, this.TargetTableName, "geometry");
                     _validationMsg.Add(new ValidationMessage(MsgPriority.Error, mappingErrorMsg));
                 }
             }
