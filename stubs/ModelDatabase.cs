@@ -576,8 +576,9 @@ namespace LANNOLOR.Amelia.DataModule.Services.DataTables
         /// </summary>
         public bool CreateConnectivity(string muid, double tolerance, ConnectivityUpdateAction action)
         {
-            var link = GetMuidAndFieldsWhereOrder(new List<string> { "_FromNodeID", "_ToNodeID" }, BaseDataSource.BuildWhereInContent("MUID", new List<string> { muid }, false));
-            var geometry = Source.GetMuidGeometriesWhereAndOrdered(TableName, null, null, true);
+            var where = BaseDataSource.BuildWhereInContent("MUID", new List<string> { muid }, false);
+            var link = GetMuidAndFieldsWhereOrder(new List<string> { "_FromNodeID", "_ToNodeID" }, where);
+            var geometry = Source.GetMuidGeometriesWhereAndOrdered(TableName, where, null, true);
             if (!link.TryGetValue(muid, out var ends) || geometry[muid] == null)
                 return true;
             var points = GeoAPIHelper.GetGeometryFromWKB(geometry[muid]);
@@ -603,7 +604,8 @@ namespace LANNOLOR.Amelia.DataModule.Services.DataTables
         /// </summary>
         public void UpdateGeoFromConnection(string muid)
         {
-            var ends = GetMuidAndFieldsWhereOrder(new List<string> { "_FromNodeID", "_ToNodeID" }).TryGetValue(muid, out var e) ? e : null;
+            var where = BaseDataSource.BuildWhereInContent("MUID", new List<string> { muid }, false);
+            var ends = GetMuidAndFieldsWhereOrder(new List<string> { "_FromNodeID", "_ToNodeID" }, where).TryGetValue(muid, out var e) ? e : null;
             var nodes = ((NodeTable)DataTables.GetCSTable("msm_Node")).GetPoints();
             if (ends != null && ends[0] is string from && ends[1] is string to && nodes.ContainsKey(from) && nodes.ContainsKey(to))
                 SetGeometry(muid, new List<Point2D> { nodes[from], nodes[to] });

@@ -186,8 +186,9 @@ namespace LANNOLOR.Services.Provider.ODBC
 
         public bool ReadODBCFile(ConfigurationRepository config)
         {
+            _CheckEngine(_path);
             ODBCDataset = new DataSet();
-            if (_IsSqlite())
+            if (_IsSqlite(_path))
             {
                 using (var connection = _Open(_path))
                 {
@@ -274,10 +275,9 @@ namespace LANNOLOR.Services.Provider.ODBC
             }
         }
 
-        private bool _IsSqlite(string path = null)
+        private static bool _IsSqlite(string path)
         {
-            _CheckEngine(path ?? _path);
-            return string.Equals(Path.GetExtension(path ?? _path), ".sqlite", StringComparison.OrdinalIgnoreCase);
+            return string.Equals(Path.GetExtension(path), ".sqlite", StringComparison.OrdinalIgnoreCase);
         }
 
         private static void _CheckEngine(string path)

@@ -67,7 +67,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
                     foreach (var field in fields)
                     {
                         var value = collection.Features[i].AttributeValues.TryGetValue(field.Name, out var v) && v != DBNull.Value ? v : null;
-                        field.Value = value == null || field is DbfCharacterField ? value?.ToString() : Convert.ChangeType(value, _FieldType(field), CultureInfo.InvariantCulture);
+                        field.Value = value == null || field is DbfCharacterField ? value?.ToString() : Convert.ChangeType(value, _Type(field), CultureInfo.InvariantCulture);
                     }
                     writer.Write();
                 }
@@ -96,8 +96,6 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
                 default: return typeof(string);
             }
         }
-
-        private static Type _FieldType(DbfField field) => _Type(field);
 
         private static DbfField _Field(LANNOLOR.Services.GIS.Attribute attribute)
         {
