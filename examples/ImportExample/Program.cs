@@ -40,16 +40,12 @@ namespace ImportExample
                     Console.WriteLine($"{message.Priority}: {message.Message}");
                 if (!ok)
                     return 1;
-                var handled = new Dictionary<string, HashSet<int>>();
+                var handled = new Dictionary<string, int>();
                 converter.TableDataImporting += (s, e) =>
-                {
-                    if (!handled.ContainsKey(e.SrcTableName))
-                        handled.Add(e.SrcTableName, new HashSet<int>());
-                    handled[e.SrcTableName].Add(e.CurrentRowHandledIndex);
-                };
+                    handled[e.SrcTableName] = handled.GetValueOrDefault(e.SrcTableName) + 1;
                 converter.Convert(source, target);
                 foreach (var table in handled)
-                    Console.WriteLine($"{table.Key}: {table.Value.Count} rows handled");
+                    Console.WriteLine($"{table.Key}: {table.Value} rows handled");
                 if (target.Data is DataSet ds)
                     _Parser(args[2]).SaveData(ds);
                 return 0;

@@ -105,7 +105,7 @@ namespace ImportEngine.Tests
                 ("Sort", "Depth DESC", TableNodeType.SectionProperty, false),
                 ("Distinct", "Name", TableNodeType.SectionProperty, false),
                 ("SelectionMode", "Replace", TableNodeType.SectionProperty, false),
-                ("MUID", "ID", item, false), ("Factor", "Depth * 10", item, true), ("Label", "Name", item, false),
+                ("MUID", "ID", item, false), ("Factor", "Depth * 10", item, true), ("Top", "Factor + 1", item, true), ("Label", "Name", item, false),
                 ("X", "X + 1", item, true), ("Y", "Y", item, false));
             var converter = Converter.CreateConvert(job, new List<SectionConfiguration> { section });
             var src = new ADataSet { Data = NodeSource() };
@@ -122,6 +122,7 @@ namespace ImportEngine.Tests
             var row = Assert.Single(table.Rows.Cast<DataRow>());
             Assert.Equal("N3", row["MUID"]);
             Assert.Equal("b", row["Label"]);
+            Assert.Equal(31.0, row["Top"]);
             Assert.Equal(13.0, row["X"]);
             Assert.Equal(22.0, row["Y"]);
             Assert.Equal(30.0, converter.JobVariables["Factor"].Value);
@@ -179,6 +180,8 @@ namespace ImportEngine.Tests
         public static IEnumerable<object[]> InvalidMappings()
         {
             yield return new object[] { null, new[] { Field("ID", "MUID"), Field("Nope", "Label") }, "The source column: 'Nope' is not exist" };
+            yield return new object[] { null, new[] { Field("ID", "MUID"), Field(null, "Top", "Height + 1") }, "The source column: 'Height' is not exist" };
+            yield return new object[] { null, new[] { Field(null, "X", "Height + 1"), Field("Y", "Y") }, "The source column: 'Height' is not exist" };
             yield return new object[] { "filter", new[] { Field("ID", "MUID") }, "Filter expression: " };
             yield return new object[] { "sort", new[] { Field("ID", "MUID") }, "Sorting expression: " };
             yield return new object[] { "distinct", new[] { Field("ID", "MUID") }, "Distinct expression: " };

@@ -161,10 +161,10 @@ namespace ImportEngine.Tests
         }
 
         [Fact]
-        public void FailingGroupRollsBackTheWholeImport()
+        public void FailingGroupRollsBackTheWholeImportAndGroupsShareATable()
         {
             var source = _Nodes(new object[] { "N1", "1", "1", 1.0, 0.0, 0.0 });
-            source.Merge(Source(("Bad", new[] { "ID", "When" }, new[] { new object[] { "N5", "not a date" } })));
+            source.Merge(Source(("Bad", new[] { "ID", "When" }, new[] { new object[] { "N5", "not a date" }, new object[] { "N1", "2020-01-03" } })));
             var converter = Converter.CreateConvert(new List<TableFieldsDefinition> { _NodeMapping(),
                 Table("Bad", "msm_Node", Field("ID", "MUID"), Field("When", "InstallDate")) }, TransferMode.Update);
             var scenarios = (ScenarioManager)_model.DataSource.ScenarioManager;
@@ -173,10 +173,11 @@ namespace ImportEngine.Tests
             Assert.Empty(Sql("SELECT MUID FROM msm_Node"));
             Assert.Empty(scenarios.LastSyncedCommands);
 
-            converter.MappingGroups.RemoveAt(1);
+            source.Tables["Bad"].Rows[0]["When"] = "2020-01-02";
             converter.Convert(new ADataSet { Data = source }, new ADataSet { Data = _model });
-            Assert.Single(Sql("SELECT MUID FROM msm_Node"));
-            Assert.Contains(scenarios.LastSyncedCommands["msm_Node"], c => c.Muid == "N1");
+            Assert.Equal(2, Sql("SELECT MUID FROM msm_Node").Count);
+            Assert.Contains(scenarios.LastSyncedCommands["msm_Node"], c => c.Field == "geometry");
+            Assert.Contains(scenarios.LastSyncedCommands["msm_Node"], c => c.Field == "InstallDate");
             Assert.Empty(_model.DataSource.UndoList);
         }
 
@@ -231,8 +232,9 @@ namespace ImportEngine.Tests
             var handled = new List<int>();
             converter.TableDataImporting += (s, e) => handled.Add(e.CurrentRowHandledIndex);
 
+            Assert.True(converter.Validation(new ADataSet { Data = _Nodes(rows) }, new ADataSet { Data = _model }, out _));
             converter.Convert(new ADataSet { Data = _Nodes(rows) }, new ADataSet { Data = _model });
-            Assert.Equal(Enumerable.Range(0, 10), handled);
+            Assert.Equal(Enumerable.Range(0, 10).Concat(Enumerable.Range(0, 10)), handled);
 
             converter.PreviewMode = Converter.PreviewModeEnum.PartialPreview;
             converter.Convert(new ADataSet { Data = _Nodes(rows) }, new ADataSet { Data = _model });

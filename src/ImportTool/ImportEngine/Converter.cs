@@ -150,10 +150,13 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
         /// <param name="groupMapping">The group mapping.</param>
         private void _InitMappingGroupProgressHandler(MappingGroup groupMapping)
         {
-            // The handler is attached again on every Convert or Validation call and never removed,
-            // so repeated calls on the same group can raise progress events more than once.
+            // The handler is removed before it is attached, so repeated Convert or Validation
+            // calls on the same group raise each progress event once.
             if (groupMapping != null)
+            {
+                groupMapping.RowDataHandled -= groupMapping_RowDataHandled;
                 groupMapping.RowDataHandled += groupMapping_RowDataHandled;
+            }
         }
 
         /// <summary>
@@ -299,9 +302,12 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                         var newSource = new ADataSet {Data = targetContainer};
                         object outputParameters;
                         groupMapping.Map(source, newSource, out outputParameters);
-                        // Add throws if two groups share a target table name, and the throw rolls
-                        // back the whole transaction.
-                        sqlTransCmds.Add(groupMapping.TargetTableName, outputParameters as List<CommandResultInfo>);
+                        // Groups that share a target table collect their command results under
+                        // that table's name.
+                        if (sqlTransCmds.ContainsKey(groupMapping.TargetTableName))
+                            sqlTransCmds[groupMapping.TargetTableName].AddRange(outputParameters as List<CommandResultInfo>);
+                        else
+                            sqlTransCmds.Add(groupMapping.TargetTableName, outputParameters as List<CommandResultInfo>);
                     }
                     // Renamed node MUIDs are patched into link tables only after all groups have
                     // been mapped, because links can be imported before the nodes they reference.

@@ -85,11 +85,11 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 			var strBuilder = new StringBuilder();
 			if (expression != null)
 			{
-				foreach (var keyValuePair in expression.Variables)
+				foreach (var varName in expression.ExpressionVariables)
 				{
-					if (!table.ColumnNames.Contains(keyValuePair.Value.Name))
+					if (!table.ColumnNames.Contains(varName))
 					{
-						strBuilder.Append(keyValuePair.Value.Name).Append(",");
+						strBuilder.Append(varName).Append(",");
 						flag = false;
 					}
 				}

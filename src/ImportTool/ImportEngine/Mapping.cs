@@ -94,11 +94,11 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
             var sb = new System.Text.StringBuilder();
             if (_sourceExpression != null)
             {
-                foreach (var varKeyValuePair in _sourceExpression.Variables)
+                foreach (var varName in _sourceExpression.ExpressionVariables)
                 {
-                    if (table.GetColumnIndex(varKeyValuePair.Value.Name) == -1)
+                    if (table.GetColumnIndex(varName) == -1 && !_converter.JobVariables.ContainsKey(varName))
                     {
-                        sb.Append(varKeyValuePair.Value.Name).Append(",");
+                        sb.Append(varName).Append(",");
                         isvalidExpr = false;
                     }
                 }

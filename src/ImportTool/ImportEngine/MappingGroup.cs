@@ -759,18 +759,6 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                 _ValidationImporting(dataSetSource.Data as DataSet, dataSourceTarget.Data as IDataTableContainer);
                 return;
             }
-            ADataTable sourceTable = dataSetSource.GetDataTable(SourceTableName);
-            if (sourceTable != null)
-            {
-                _primaryMapping?.Initialize(sourceTable, null);
-                GeometryMapping?.Initialize(sourceTable, null);
-                foreach (Mapping mapping in _mappings)
-                {
-                    mapping.Initialize(sourceTable, null);
-                }
-                ADataTable targetTable = _CreateTargetTable();
-                dataSourceTarget.AddTable(targetTable);
-            }
             _ValidationExportingOrConverting(dataSetSource, dataSourceTarget);
         }
 
@@ -994,7 +982,14 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
             {
                 return;
             }
-            //Validation for export and convert,initial geo mapping here.
+            //Validation for export and convert, initial the mappings and geo mapping here, once the
+            //source columns they name are known to exist, and add the target table they give.
+            _primaryMapping?.Initialize(sourceTable, null);
+            foreach (Mapping mapping in _mappings)
+            {
+                mapping.Initialize(sourceTable, null);
+            }
+            aDataSetTarget.AddTable(_CreateTargetTable());
             if (GeometryMapping != null)
             {
                 GeometryMapping.Initialize(sourceTable, targetTable);
