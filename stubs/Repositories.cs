@@ -55,7 +55,8 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
         public void Update(FeatureCollection<string> collection)
         {
             var geometries = collection.Features.Select(f => GeometryConverter.ToNts(f.Geometry)).ToList();
-            var fields = collection.Attributes.Select(a => _Field(a)).ToArray();
+            var attributes = collection.Attributes.ToList();
+            var fields = attributes.Select(a => _Field(a)).ToArray();
             var options = new ShapefileWriterOptions(_ShapeType(geometries.FirstOrDefault()), fields);
             if (collection.Metadata.TryGetValue("Projection", out var projection) && !string.IsNullOrEmpty(projection as string))
                 options.Projection = (string)projection;
@@ -64,9 +65,10 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
                 for (var i = 0; i < geometries.Count; i++)
                 {
                     writer.Geometry = geometries[i];
-                    foreach (var field in fields)
+                    for (var j = 0; j < fields.Length; j++)
                     {
-                        var value = collection.Features[i].AttributeValues.TryGetValue(field.Name, out var v) && v != DBNull.Value ? v : null;
+                        var field = fields[j];
+                        var value = collection.Features[i].AttributeValues.TryGetValue(attributes[j].Name, out var v) && v != DBNull.Value ? v : null;
                         field.Value = value == null || field is DbfCharacterField ? value?.ToString() : Convert.ChangeType(value, _Type(field), CultureInfo.InvariantCulture);
                     }
                     writer.Write();
@@ -97,20 +99,24 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
             }
         }
 
+        /// <summary>
+        /// A dBASE field name holds at most ten characters, so a longer name is stored as its first ten.
+        /// </summary>
         private static DbfField _Field(LANNOLOR.Services.GIS.Attribute attribute)
         {
             var type = attribute.DataType;
+            var name = attribute.Name.Length > 10 ? attribute.Name.Substring(0, 10) : attribute.Name;
             if (type == typeof(int) || type == typeof(short))
-                return new DbfNumericInt32Field(attribute.Name);
+                return new DbfNumericInt32Field(name);
             if (type == typeof(long))
-                return new DbfNumericInt64Field(attribute.Name);
+                return new DbfNumericInt64Field(name);
             if (type == typeof(double) || type == typeof(float) || type == typeof(decimal))
-                return new DbfNumericDoubleField(attribute.Name);
+                return new DbfNumericDoubleField(name);
             if (type == typeof(DateTime))
-                return new DbfDateField(attribute.Name);
+                return new DbfDateField(name);
             if (type == typeof(bool))
-                return new DbfLogicalField(attribute.Name);
-            return new DbfCharacterField(attribute.Name, System.Math.Max(1, System.Math.Min(254, attribute.Length)));
+                return new DbfLogicalField(name);
+            return new DbfCharacterField(name, System.Math.Max(1, System.Math.Min(254, attribute.Length)));
         }
 
         private static ShapeType _ShapeType(NG.Geometry geometry)

@@ -35,9 +35,9 @@ namespace ImportEngine.Tests
             var xlsx = Path.Combine(dir, "out.xlsx");
 
             var imported = ImportExample.Program.Main(new[] { shp, _Mapping(dir, "in.xml",
-                Table("nodes", "msm_Node", Field("Name", "MUID"), Field("Depth", "Diameter"), Field("geometry", "geometry"))), model });
+                Table("nodes", "msm_Node", Field("Name", "MUID"), Field("GroundLeve", "Diameter"), Field("geometry", "geometry"))), model });
             var wrong = ImportExample.Program.Main(new[] { shp, _Mapping(dir, "wrong.xml",
-                Table("nodes", "msm_Node", Field("Name", "MUID"), Field("Depth", "Width"))), model });
+                Table("nodes", "msm_Node", Field("Name", "MUID"), Field("GroundLeve", "Width"))), model });
             var exported = ImportExample.Program.Main(new[] { model, _Mapping(dir, "out.xml",
                 Table("msm_Node", "Nodes", Field("MUID", "MUID"), Field("Diameter", "Diameter"), Field("geometry", "geometry"))), xlsx });
 

@@ -24,7 +24,7 @@ namespace ImportEngine.Tests
         {
             var dt = new DataTable(name);
             dt.Columns.Add("Name", typeof(string));
-            dt.Columns.Add("Depth", typeof(double));
+            dt.Columns.Add("GroundLevel", typeof(double));
             dt.Columns.Add("Count", typeof(int));
             dt.Columns.Add("Built", typeof(DateTime));
             dt.Columns.Add("geometry", typeof(string));
@@ -64,6 +64,7 @@ namespace ImportEngine.Tests
             var read = new ShapeFileDataParser(path, null).ParseData().Tables["data"];
 
             Assert.Equal(Rows(table), Rows(read));
+            Assert.Equal(new[] { "Name", "GroundLeve", "Count", "Built", "geometry" }, read.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
             Assert.Equal(new[] { typeof(string), typeof(double), typeof(int), typeof(DateTime), typeof(string) }, read.Columns.Cast<DataColumn>().Select(c => c.DataType));
         }
 
