@@ -55,8 +55,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
         public void Update(FeatureCollection<string> collection)
         {
             var geometries = collection.Features.Select(f => GeometryConverter.ToNts(f.Geometry)).ToList();
-            var attributes = collection.Attributes.ToList();
-            var fields = attributes.Select(a => _Field(a)).ToArray();
+            var fields = collection.Attributes.Select(a => _Field(a)).ToArray();
             var options = new ShapefileWriterOptions(_ShapeType(geometries.FirstOrDefault()), fields);
             if (collection.Metadata.TryGetValue("Projection", out var projection) && !string.IsNullOrEmpty(projection as string))
                 options.Projection = (string)projection;
@@ -68,7 +67,7 @@ namespace LANNOLOR.Services.Provider.ThinkGeoExtension
                     for (var j = 0; j < fields.Length; j++)
                     {
                         var field = fields[j];
-                        var value = collection.Features[i].AttributeValues.TryGetValue(attributes[j].Name, out var v) && v != DBNull.Value ? v : null;
+                        var value = collection.Features[i].AttributeValues.TryGetValue(collection.Attributes[j].Name, out var v) && v != DBNull.Value ? v : null;
                         field.Value = value == null || field is DbfCharacterField ? value?.ToString() : Convert.ChangeType(value, _Type(field), CultureInfo.InvariantCulture);
                     }
                     writer.Write();
