@@ -989,7 +989,8 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
             {
                 mapping.Initialize(sourceTable, null);
             }
-            aDataSetTarget.AddTable(_CreateTargetTable());
+            targetTable = _CreateTargetTable();
+            aDataSetTarget.AddTable(targetTable);
             if (GeometryMapping != null)
             {
                 GeometryMapping.Initialize(sourceTable, targetTable);
