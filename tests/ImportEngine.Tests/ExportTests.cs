@@ -94,14 +94,20 @@ namespace ImportEngine.Tests
             Assert.Equal(DBNull.Value, Assert.Single(table.Rows.Cast<DataRow>())["geometry"]);
         }
 
-        [Fact]
-        public void BadModelFilterIsReported()
+        [Theory]
+        [InlineData("Diameter >>> 1", null, null, "Filter expression: ")]
+        [InlineData("Diameter BETWEEN 1 AND 2", null, null, "Filter expression: ")]
+        [InlineData(null, "Diameter DESC NULLS LAST", null, "Sorting expression: ")]
+        [InlineData(null, null, "upper(MUID)", "Distinct expression: ")]
+        public void ModelExpressionsExportCannotApplyAreReported(string filter, string sort, string distinct, string expected)
         {
             var converter = Converter.CreateConvert(new List<TableFieldsDefinition> { Table("msm_Node", "Out", Field("MUID", "MUID")) }, TransferMode.Update);
-            converter.MappingGroups[0].FilterExpression = "Diameter >>> 1";
+            converter.MappingGroups[0].FilterExpression = filter;
+            converter.MappingGroups[0].SortExpression = sort;
+            converter.MappingGroups[0].DistinctExpression = distinct;
 
             Assert.False(converter.Validation(new ADataSet { Data = _model }, new ADataSet { Data = new DataSet() }, out var messages));
-            Assert.Contains(messages, m => m.Message.StartsWith("Filter expression: "));
+            Assert.Contains(messages, m => m.Message.StartsWith(expected));
         }
 
         private Converter _ImportLinks(bool geoFromConnection, params object[][] links)

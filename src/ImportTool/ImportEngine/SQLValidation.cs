@@ -36,8 +36,9 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
             {
                 if (msmTable != null && !string.IsNullOrEmpty(filterExp))
                 {
-                    var sqlString = string.Format("select * from {0} where {1}", msmTable.TableName, filterExp);
-                    msmTable.DataTables.DataSource.ExecuteSqlNonQuery(sqlString);
+                    // Checked as DataView reads it on the table's stored columns, the way export
+                    // applies it, so the text never runs as SQL.
+                    return IsFilterExpressionValid(_ColumnsOf(msmTable), filterExp, out err);
                 }
             }
             catch (Exception ex)
@@ -77,8 +78,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
             {
                 if (msmTable != null && !string.IsNullOrEmpty(sortExp))
                 {
-                    var sqlString = string.Format("select * from {0} order by {1}", msmTable.TableName, sortExp);
-                    msmTable.DataTables.DataSource.ExecuteSqlNonQuery(sqlString);
+                    return IsSortExpressionValid(_ColumnsOf(msmTable), sortExp, out err);
                 }
             }
             catch (Exception ex)
@@ -100,7 +100,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                 if (!string.IsNullOrEmpty(distinctExp))
                 {
                     var view = new DataView(dt);
-                    var distinctStr = distinctExp.Split(',');
+                    var distinctStr = MappingGroup.GetDistinctColumnNames(distinctExp);
                     var newTable = view.ToTable(true, distinctStr);
                 }
             }
@@ -121,8 +121,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
             {
                 if (msmTable != null && !string.IsNullOrEmpty(distinctExp))
                 {
-                    var sqlString = string.Format("select distinct {1} from {0}", msmTable.TableName, distinctExp);
-                    msmTable.DataTables.DataSource.ExecuteSqlNonQuery(sqlString);
+                    return IsDistinctExpressionValid(_ColumnsOf(msmTable), distinctExp, out err);
                 }
             }
             catch (Exception ex)
@@ -183,6 +182,23 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                 }
             }
             return true;
+        }
+
+        /// <summary>
+        /// An empty table with the stored, visible columns of a model table, as export copies it.
+        /// </summary>
+        private static DataTable _ColumnsOf(IMUTable msmTable)
+        {
+            var dt = new DataTable(msmTable.TableName);
+            for (int i = 0; i < msmTable.Columns.Count; i++)
+            {
+                var columnDefinition = msmTable.Columns[i];
+                if (!columnDefinition.IsDerived && !columnDefinition.IsHiddenColumn)
+                {
+                    dt.Columns.Add(columnDefinition.Field, DbAndSystemTypeConvertor.DbType2SystemType(columnDefinition.DbType));
+                }
+            }
+            return dt;
         }
     }
 }
