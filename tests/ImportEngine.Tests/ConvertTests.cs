@@ -172,9 +172,9 @@ namespace ImportEngine.Tests
 
             converter.Convert(new ADataSet { Data = ds }, target);
 
-            // One field mapping gives a limit of 2; the loop stops once more rows than that are written.
+            // One field mapping gives a limit of 2; the loop stops once that many rows are written.
             Assert.Equal(2, converter.MappingGroups[0].CountLimit);
-            Assert.Equal(3, ((DataSet)target.Data).Tables["Out"].Rows.Count);
+            Assert.Equal(2, ((DataSet)target.Data).Tables["Out"].Rows.Count);
         }
 
         public static IEnumerable<object[]> InvalidMappings()

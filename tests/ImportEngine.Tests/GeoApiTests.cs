@@ -29,6 +29,13 @@ namespace ImportEngine.Tests
         }
 
         [Fact]
+        public void PointKeepsItsHeight()
+        {
+            Assert.Equal(3.0, (double?)ImportGeoApi.GetServiceGeometryFromWKT("POINT Z (1 2 3)").Coordinates.Z);
+            Assert.Null((double?)ImportGeoApi.GetServiceGeometryFromWKT("POINT (1 2)").Coordinates.Z);
+        }
+
+        [Fact]
         public void ProjectionConvertsEveryVertex()
         {
             var projection = new PrjProjection(GeographicCoordinateSystem.WGS84.WKT, ProjectedCoordinateSystem.WebMercator.WKT);

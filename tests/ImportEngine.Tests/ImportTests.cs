@@ -100,11 +100,13 @@ namespace ImportEngine.Tests
             var catchments = Source(("Catchments", new[] { "ID", "Wkt" }, new[] { new object[] { "C1", "POLYGON ((0 0, 4 0, 4 3, 0 0))" } }));
             source.Merge(links);
             source.Merge(catchments);
+            source.Merge(Source(("Areas", new[] { "ID", "Wkb" }, new[] { new object[] { "C2", GeoAPIHelper.GetWKBFromWKT("POLYGON ((0 0, 2 0, 2 2, 0 0))") } })));
 
             var (converter, messages, ok) = _Import(source, TransferMode.Update, _NodeMapping(),
                 Table("Links", "msm_Link", Field("ID", "MUID"), Field("From", "_FromNodeID"), Field("To", "_ToNodeID"),
                     Field("FX", "FromX"), Field("FY", "FromY"), Field("TX", "ToX"), Field("TY", "ToY")),
-                Table("Catchments", "msm_Catchment", Field("ID", "MUID"), Field("Wkt", "geometry")));
+                Table("Catchments", "msm_Catchment", Field("ID", "MUID"), Field("Wkt", "geometry")),
+                Table("Areas", "msm_Catchment", Field("ID", "MUID"), Field("Wkb", "geometry")));
 
             Assert.True(ok, string.Join("; ", messages));
             Assert.Empty(messages);
@@ -115,7 +117,8 @@ namespace ImportEngine.Tests
             var link = Sql("SELECT _FromNodeID, _ToNodeID, Length, Geometry FROM msm_Link").Single();
             Assert.Equal(new object[] { "N1", "N2", 5.0 }, link.Take(3));
             Assert.Equal("LINESTRING (10 20, 13 24)", GeoAPIHelper.GetWKTFromWKB((byte[])link[3]));
-            Assert.Equal("POLYGON ((0 0, 4 0, 4 3, 0 0))", GeoAPIHelper.GetWKTFromWKB((byte[])Sql("SELECT Geometry FROM msm_Catchment").Single()[0]));
+            var areas = Sql("SELECT Geometry FROM msm_Catchment ORDER BY MUID");
+            Assert.Equal(new[] { "POLYGON ((0 0, 4 0, 4 3, 0 0))", "POLYGON ((0 0, 2 0, 2 2, 0 0))" }, areas.Select(r => GeoAPIHelper.GetWKTFromWKB((byte[])r[0])));
             Assert.Equal(2, converter.MappingGroups[0].EffectedImportedDataCount);
         }
 
@@ -150,13 +153,14 @@ namespace ImportEngine.Tests
         {
             Sql("INSERT INTO msm_Node (MUID, altid) VALUES ('N1', 1)");
             var source = Source(("Links", new[] { "ID", "From", "To" }, new[] { new object[] { "L1", "N1", "N2" } }));
-            source.Merge(_Nodes(new object[] { "N1", "1", "1", 1.0, 0.0, 0.0 }, new object[] { "N2", "1", "1", 1.0, 1.0, 1.0 }));
+            source.Merge(_Nodes(new object[] { "N1", "1", "1", 1.0, 0.0, 0.0 }, new object[] { "N2", "1", "1", 1.0, 1.0, 1.0 }, new object[] { "N1", "1", "1", 2.0, 0.0, 0.0 }));
 
             var (_, messages, ok) = _Import(source, TransferMode.Update,
                 Table("Links", "msm_Link", Field("ID", "MUID"), Field("From", "_FromNodeID"), Field("To", "_ToNodeID")), _NodeMapping());
 
             Assert.True(ok, string.Join("; ", messages));
             Assert.Equal(new[] { "Base_N1", "N2" }, Sql("SELECT MUID FROM msm_Node WHERE altid = 0 ORDER BY MUID").Select(r => r[0]));
+            Assert.Equal(2.0, Sql("SELECT Diameter FROM msm_Node WHERE MUID = 'Base_N1'").Single()[0]);
             Assert.Equal(new object[] { "Base_N1", "N2" }, Sql("SELECT _FromNodeID, _ToNodeID FROM msm_Link").Single());
         }
 
@@ -188,6 +192,10 @@ namespace ImportEngine.Tests
                 string.Format(Resources.MappingGroup_mapping_PrimaryKey_Miss, "msm_Node"), MsgPriority.Error };
             yield return new object[] { new[] { ok }, _NodeMapping(Field("Depth", "Nope")),
                 string.Format(Resources.Mapping_TargetColumn_NotExist, "Nope", "msm_Node"), MsgPriority.Error };
+            yield return new object[] { new[] { ok }, _NodeMapping(Field("Depth", "Nope")),
+                string.Format(Resources.Mapping_TargetColumn_NotExist, "Nope", "msm_Node"), MsgPriority.Error, false };
+            yield return new object[] { new[] { new object[] { "N1", "1", "1", 1.0, "", 0.0 } }, Table("Nodes", "msm_Node", Field("ID", "MUID"), Field("X", "X"), Field(null, "Y", "Depth * 2")),
+                string.Format(Resources.GeoMapping_convert_failed, "X", "msm_Node", Resources.GeoMapping_GeoX_can_t_be_empty), MsgPriority.Error };
             yield return new object[] { new[] { new object[] { "N1", "7", "1", 1.0, 0.0, 0.0 } }, _NodeMapping(),
                 "Valid Domains are: (1, Manhole),(2, Basin),(3, Outlet)", MsgPriority.Error };
             yield return new object[] { new[] { new object[] { "N1", "1", "Guessed", 1.0, 0.0, 0.0 } }, _NodeMapping(),
@@ -208,7 +216,7 @@ namespace ImportEngine.Tests
 
         [Theory]
         [MemberData(nameof(InvalidImports))]
-        public void ValidationAgainstTheModel(object[][] rows, TableFieldsDefinition mapping, string expected, MsgPriority priority)
+        public void ValidationAgainstTheModel(object[][] rows, TableFieldsDefinition mapping, string expected, MsgPriority priority, bool jobVariables = true)
         {
             var source = _Nodes(rows);
             if (expected == null)
@@ -218,6 +226,7 @@ namespace ImportEngine.Tests
             }
 
             var converter = Converter.CreateConvert(new List<TableFieldsDefinition> { mapping }, TransferMode.Update);
+            converter.IsJobVariableEnable = jobVariables;
             var ok = converter.Validation(new ADataSet { Data = source }, new ADataSet { Data = _model }, out var messages);
 
             Assert.Equal(priority != MsgPriority.Error, ok);
@@ -239,7 +248,7 @@ namespace ImportEngine.Tests
             converter.PreviewMode = Converter.PreviewModeEnum.PartialPreview;
             converter.Convert(new ADataSet { Data = _Nodes(rows) }, new ADataSet { Data = _model });
             Assert.Equal(2, converter.MappingGroups[0].CountLimit);
-            Assert.Equal(3, converter.MappingGroups[0].EffectedImportedDataCount);
+            Assert.Equal(2, converter.MappingGroups[0].EffectedImportedDataCount);
         }
 
         [Fact]

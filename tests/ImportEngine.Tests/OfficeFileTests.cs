@@ -186,6 +186,7 @@ namespace ImportEngine.Tests
 
             _WithoutInstallationRoot(() =>
             {
+                File.Delete(_File("network.pfs"));
                 var parser = new XMLFileDataParser(path);
                 Assert.Equal(string.Format(Resources.DataParser_ConfigFile_Cannot_Found, Path.Combine(_dir, "MIKE Zero", "Templates", "MIKE URBAN", "IsybauConfig.pfs")),
                     Assert.Throws<Exception>(() => parser.ParseData()).Message);

@@ -145,6 +145,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                 var dr = ((DataTable)_dataTable).NewRow();
                 var res = new ADataRow(dr, this);
                 ((DataTable)_dataTable).Rows.Add(dr);
+                _drs.Add(res);
                 return res;
             }
             else

@@ -38,7 +38,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
             var hashCode = 0;
             foreach (var kvp in _keys)
             {
-                hashCode += (kvp.Value).GetHashCode()*10000;
+                hashCode += (kvp.Value?.GetHashCode() ?? 0)*10000;
             }
             return hashCode;
         }
@@ -46,11 +46,11 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
         public override bool Equals(object obj)
         {
             var tmp = obj as DistinctDataMapping;
-            if (tmp == null) return false;
+            if (tmp == null || tmp.Key.Count != _keys.Count) return false;
             var isEqual = true;
             foreach (var kv in tmp.Key)
             {
-                if (!_keys.ContainsKey(kv.Key) || !(_keys[kv.Key].Equals(kv.Value)))
+                if (!_keys.ContainsKey(kv.Key) || !Equals(_keys[kv.Key], kv.Value))
                 {
                     isEqual = false;
                     break;

@@ -304,16 +304,16 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 			var strSrc = string.Empty;
 			if (_srcTgtCoordinateMapping != null)
 			{
-				// First throws if no pair targets this column. When both mappings exist, the
-				// expression text overwrites the column name.
-				var srcPair = _srcTgtCoordinateMapping.First(x => x.Value == targetColumnName);
-				strSrc = srcPair.Key;
+				// A mapping with no pair for this column leaves the name as it is. When both
+				// mappings target it, the expression text overwrites the column name.
+				var srcPair = _srcTgtCoordinateMapping.FirstOrDefault(x => x.Value == targetColumnName);
+				strSrc = srcPair.Key ?? strSrc;
 			}
 
 			if (_srcExpressTargetColumnMapping != null && _srcExpressTargetColumnMapping.Count > 0)
 			{
-				var expPair = _srcExpressTargetColumnMapping.First(x => x.Value == targetColumnName);
-				strSrc = expPair.Key.Expression;
+				var expPair = _srcExpressTargetColumnMapping.FirstOrDefault(x => x.Value == targetColumnName);
+				strSrc = expPair.Key?.Expression ?? strSrc;
 			}
 			return strSrc;
 		}
@@ -495,7 +495,8 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 				{
 					foreach (KeyValuePair<string, object> geometry in geometryValueAll)
 					{
-						var geometryWKT = geometry.Value as string;
+						// WKB bytes are read as their text, as the row overload does.
+						var geometryWKT = geometry.Value is byte[] wkb ? GeoAPIHelper.GetWKTFromWKB(wkb) : geometry.Value as string;
 						if (!string.IsNullOrEmpty(geometryWKT) && targetTable is IMUGeomTable)
 						{
 							//Update table values

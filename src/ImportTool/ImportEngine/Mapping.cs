@@ -374,7 +374,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                             {
                                 if (sourceValue != DBNull.Value && !string.IsNullOrEmpty(sourceValue.ToString()))
                                 {
-                                    obj2mpa = Convert.ToInt32(sourceValue);
+                                    obj2mpa = _targetColumnType == DbType.Int64 ? Convert.ToInt64(sourceValue) : Convert.ToInt32(sourceValue);
                                 }
                             }
                             

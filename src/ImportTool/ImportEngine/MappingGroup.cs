@@ -335,7 +335,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
             foreach (ADataRow dataRowSource in dtSource.Rows)
             {
                 // The count is checked before the row is mapped and raised after it.
-                if (CountLimit.HasValue && count > CountLimit.GetValueOrDefault() && CountLimit.HasValue)
+                if (CountLimit.HasValue && count >= CountLimit.GetValueOrDefault() && CountLimit.HasValue)
                 {
                     return;
                 }
@@ -396,9 +396,9 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                 Stopwatch w = Stopwatch.StartNew();
                 for (int i = 0; i < totalRowCount; i++)
                 {
-                    // Stops the import once more rows than CountLimit have been written. Skipped
-                    // rows do not count toward the limit.
-                    if (CountLimit.HasValue && count > CountLimit.GetValueOrDefault() && CountLimit.HasValue)
+                    // Stops the import once CountLimit rows have been written. Skipped rows do not
+                    // count toward the limit.
+                    if (CountLimit.HasValue && count >= CountLimit.GetValueOrDefault() && CountLimit.HasValue)
                     {
                         return;
                     }
@@ -442,7 +442,15 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                                 // "Base_N1". It is used only while shorter than 40 characters and
                                 // not already taken. Otherwise a unique MUID is generated.
                                 muid = $"{actScenario}_{muid}";
-                                if (muid.Length < 40 && !dataMuids.Contains(muid))
+                                if (dataMuidSet.Contains(muid))
+                                {
+                                    // The key has been given this MUID already, so the row is
+                                    // updated and not inserted again.
+                                    needToInsert = false;
+                                    _converter.AddRenamedMuidToCache(targetTable, mapValue, muid);
+                                    dataMuidAltIdMap.Remove(muid);
+                                }
+                                else if (muid.Length < 40 && !dataMuids.Contains(muid))
                                 {
                                     targetTable.Insert(targetTable.CreateRowData(muid), null, true);
                                     // The converter records the old-to-new key pair, so the
@@ -1109,7 +1117,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                 if (!string.IsNullOrEmpty(mapping.TargetColumn))
                 {
                     if (targetTable.Columns.GetIndex(mapping.TargetColumn) == -1 &&
-                        _converter.IsJobVariableEnable && !_converter.JobVariables.ContainsKey(mapping.TargetColumn))
+                        (!_converter.IsJobVariableEnable || !_converter.JobVariables.ContainsKey(mapping.TargetColumn)))
                     {
                         result = false;
                         _validationMsg.Add(new ValidationMessage(MsgPriority.Error,
@@ -1530,7 +1538,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                 isFromNodeMatched = true;
                 return true;
             }
-            if (linkGeo.Coordinates[1].Distance(nodeCoord) < tolerance)
+            if (linkGeo.Coordinates[linkGeo.Coordinates.Length - 1].Distance(nodeCoord) < tolerance)
             {
                 return true;
             }

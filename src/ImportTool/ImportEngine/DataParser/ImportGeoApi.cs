@@ -328,9 +328,8 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.DataParser
 
         private static Position _PointFromGeometry(IPoint point)
         {
-            // Z is taken only when the point's coordinate array holds three values; otherwise the
-            // position is two-dimensional.
-            if (point.Coordinates.Length == 3)
+            // Z is taken only when the point has one; otherwise the position is two-dimensional.
+            if (!double.IsNaN(point.Z))
                 return new Position(point.X, point.Y, point.Z);
             return new Position(point.X, point.Y);
         }

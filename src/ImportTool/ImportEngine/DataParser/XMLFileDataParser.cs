@@ -38,9 +38,8 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.DataParser
                 // null.
                 throw new Exception(string.Format(Properties.Resources.DataParser_SourceFile_Empty));
             }
-            // This checks the default config path before the sibling .pfs override is looked up,
-            // so the default file must exist even when a sibling .pfs would be used.
-            if (!File.Exists(this._cfgPath))
+            // Either the default config or a sibling .pfs override must exist.
+            if (!File.Exists(this._cfgPath) && !File.Exists(Path.ChangeExtension(this._filePath, "pfs")))
             {
                 throw new Exception(string.Format(Properties.Resources.DataParser_ConfigFile_Cannot_Found, this._cfgPath));
             }
