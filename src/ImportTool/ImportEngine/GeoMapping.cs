@@ -709,17 +709,17 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 							if (!string.IsNullOrEmpty(geometryWKT) && !geometryWKT.Contains("EMPTY"))
 							{
 								//validate field WKT matches geometry field
-								var typ = ImportGeoApi.GetServiceGeometryType(geometryWKT);
-								string expetedType;
+								var geometryType = ImportGeoApi.GetServiceGeometryType(geometryWKT);
+								string expectedType;
 								// A type mismatch records its own message. The conversion to WKB
 								// runs only for matching types and throws into the catch below
 								// when it fails.
-								if (!_IsAmeliaTableGeometryFieldMatch(targetTable.TableName, typ, out expetedType))
+								if (!_IsAmeliaTableGeometryFieldMatch(targetTable.TableName, geometryType, out expectedType))
 								{
 									// Argument {0} is the muid, {1} is the expected type and {2}
 									// is the actual type, matching the placeholders the resource
 									// string and suffix use.
-									var msg = string.Format(Resources.GeoMapping_GeometryField_Type_Mismatch + " Expected type is {1}, Actual type is {2}", muid, expetedType, typ);
+									var msg = string.Format(Resources.GeoMapping_GeometryField_Type_Mismatch + " Expected type is {1}, Actual type is {2}", muid, expectedType, geometryType);
 									var vm = new ValidationMessage(MsgPriority.Error, msg);
 									_AddValidationMessage(vm, muid);
 								}

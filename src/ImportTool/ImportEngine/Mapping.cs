@@ -297,7 +297,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 
         public object Map(ADataRow sourceRow, IMUTable msmTable, string muid)
         {
-            object obj2mpa = null;
+            object obj2Map = null;
 
             var sourceValue = GetSourceValue(sourceRow);
 
@@ -309,14 +309,14 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                     case DbType.Time:
                         if (sourceValue != DBNull.Value && !string.IsNullOrEmpty(sourceValue.ToString()))
                         {
-                            obj2mpa = Convert.ToDateTime(sourceValue);
+                            obj2Map = Convert.ToDateTime(sourceValue);
                         }
                         break;
                     case DbType.Double:
                     case DbType.Single:
                         if (sourceValue != DBNull.Value && !string.IsNullOrEmpty(sourceValue.ToString()))
                         {
-                            obj2mpa = Convert.ToDouble(sourceValue);
+                            obj2Map = Convert.ToDouble(sourceValue);
                         }
                         break;
                     case DbType.Int32:
@@ -344,7 +344,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 
                                 if (isValid)
                                 {
-                                    obj2mpa = domainValueInt;
+                                    obj2Map = domainValueInt;
                                 }
                             }
                             else if (columnDefinition.StatusCodeType != -1)
@@ -355,7 +355,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                                     var statusCodeName = ((IMStatusCode)msmTable.DataTables["m_StatusCode"]).GetStatusCodeName(columnDefinition.StatusCodeType, statusCodeInt);
                                     if (!string.IsNullOrEmpty(statusCodeName))
                                     {
-                                        obj2mpa = sourceValueString;
+                                        obj2Map = sourceValueString;
                                     }
                                 }
                                 else
@@ -365,7 +365,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                                             columnDefinition.StatusCodeType, sourceValueString);
                                     if (statusCodeIdFromName != null)
                                     {
-                                        obj2mpa = statusCodeIdFromName;
+                                        obj2Map = statusCodeIdFromName;
                                     }
                                 }
                             }
@@ -374,7 +374,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                             {
                                 if (sourceValue != DBNull.Value && !string.IsNullOrEmpty(sourceValue.ToString()))
                                 {
-                                    obj2mpa = _targetColumnType == DbType.Int64 ? Convert.ToInt64(sourceValue) : Convert.ToInt32(sourceValue);
+                                    obj2Map = _targetColumnType == DbType.Int64 ? Convert.ToInt64(sourceValue) : Convert.ToInt32(sourceValue);
                                 }
                             }
                             
@@ -382,7 +382,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                         break;
                         
                     case DbType.String:
-                        obj2mpa = sourceValue.ToString();
+                        obj2Map = sourceValue.ToString();
                         break;
                     default:
                         throw new ArgumentOutOfRangeException();
@@ -392,9 +392,9 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
             else
             {
                 JobVar.Value = GetSourceValue(sourceRow);
-                obj2mpa = JobVar.Value;
+                obj2Map = JobVar.Value;
             }
-            return obj2mpa;
+            return obj2Map;
         }
 
         public object Map(ADataRow sourceRow, ADataRow targetRow)

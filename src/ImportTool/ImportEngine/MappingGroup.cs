@@ -435,8 +435,8 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                             if (dataMuids.Contains(muid))
                             {
                                 //muid specified by primary key is existed.
-                                IScenarioManager activeNameSace = dataSourceTarget.DataSource.ScenarioManager;
-                                string actScenario = activeNameSace.ActiveScenario.Name;
+                                IScenarioManager scenarioManager = dataSourceTarget.DataSource.ScenarioManager;
+                                string actScenario = scenarioManager.ActiveScenario.Name;
                                 // The new MUID is the active scenario name and the key joined by
                                 // an underscore, for example scenario "Base" and key "N1" give
                                 // "Base_N1". It is used only while shorter than 40 characters and

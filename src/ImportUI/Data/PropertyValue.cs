@@ -155,7 +155,7 @@ namespace LANNOLOR.Amelia.Tools.ImportUI.Data
     {
         public JobPropertyValue Job { get; set; }
 
-        private List<JobPropertyValue> _jobPorps = new List<JobPropertyValue>();
+        private List<JobPropertyValue> _jobProps = new List<JobPropertyValue>();
 
         public List<JobPropertyValue> JobProps
         {
@@ -163,11 +163,11 @@ namespace LANNOLOR.Amelia.Tools.ImportUI.Data
             {
                 // The list is returned by reference; callers and the setter share one instance,
                 // and the setter accepts null.
-                return _jobPorps;
+                return _jobProps;
             }
             set
             {
-                _jobPorps = value;
+                _jobProps = value;
             }
         }
 
@@ -178,7 +178,7 @@ namespace LANNOLOR.Amelia.Tools.ImportUI.Data
             {
                // Returns the first match only, or null; duplicate property names after the first
                // are never seen.
-               return this._jobPorps.Find(x => x.Property == property && x.JobNodeType != JobNodeType.TopologyItem && x.JobNodeType != JobNodeType.VariableItem); 
+               return this._jobProps.Find(x => x.Property == property && x.JobNodeType != JobNodeType.TopologyItem && x.JobNodeType != JobNodeType.VariableItem); 
             }
 
         }
@@ -190,17 +190,17 @@ namespace LANNOLOR.Amelia.Tools.ImportUI.Data
     {
         public TablePropertyValue Section { get; set; }
 
-        private List<TablePropertyValue> _secPorps = new List<TablePropertyValue>();
+        private List<TablePropertyValue> _sectionProps = new List<TablePropertyValue>();
 
         public List<TablePropertyValue> SectionProps
         {
             get
             {
-                return _secPorps;
+                return _sectionProps;
             }
             set
             {
-                _secPorps = value;
+                _sectionProps = value;
             }
         }
 
@@ -210,7 +210,7 @@ namespace LANNOLOR.Amelia.Tools.ImportUI.Data
             get
             {
                 // First match or null, ignoring AssignmentItem entries.
-                return this._secPorps.Find(x => x.Property == property && x.TableNodeType != TableNodeType.AssignmentItem);
+                return this._sectionProps.Find(x => x.Property == property && x.TableNodeType != TableNodeType.AssignmentItem);
             }
 
         }
@@ -219,7 +219,7 @@ namespace LANNOLOR.Amelia.Tools.ImportUI.Data
         public List<TablePropertyValue> GetAllPropertyValuesByType(TableNodeType type)
         {
             // Returns a new list; an empty one when nothing matches.
-            return this._secPorps.FindAll(x => x.TableNodeType == type);
+            return this._sectionProps.FindAll(x => x.TableNodeType == type);
         }
     }
 

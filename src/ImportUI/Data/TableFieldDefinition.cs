@@ -210,18 +210,18 @@ namespace LANNOLOR.Amelia.Tools.ImportUI.Data
     {
         public TableMappingDefinition Table { get; set; }
 
-        private List<FieldMappingDefinition> _fiels = new List<FieldMappingDefinition>();
+        private List<FieldMappingDefinition> _fields = new List<FieldMappingDefinition>();
 
         public List<FieldMappingDefinition> Fields
         {
             get
             {
                 // Shared by reference like the other list wrappers; the setter accepts null.
-                return _fiels;
+                return _fields;
             }
             set
             {
-                _fiels = value;
+                _fields = value;
             }
         }
     }

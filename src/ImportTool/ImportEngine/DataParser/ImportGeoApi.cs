@@ -32,16 +32,16 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.DataParser
         /// Same ring layout as the Polygon case: element 0 is the shell, the rest are holes. Used
         /// once per member of a MultiPolygon.
         /// </summary>
-        private static IPolygon _GetPolygon(PrjProjection prjProjection, List<List<Position>> polygonPostions)
+        private static IPolygon _GetPolygon(PrjProjection prjProjection, List<List<Position>> polygonPositions)
         {
             List<ICoordinate> shell = new List<ICoordinate>();
             List<ILinearRing> holes = new List<ILinearRing>();
-            polygonPostions[0].ForEach(x => shell.Add(_GetPostionCoordinate(prjProjection, x)));
-            for (int i = 1; i < polygonPostions.Count; i++)
+            polygonPositions[0].ForEach(x => shell.Add(_GetPositionCoordinate(prjProjection, x)));
+            for (int i = 1; i < polygonPositions.Count; i++)
             {
-                List<Position> postions = polygonPostions[i];
+                List<Position> holePositions = polygonPositions[i];
                 List<ICoordinate> holeCoors = new List<ICoordinate>();
-                postions.ForEach(x => holeCoors.Add(_GetPostionCoordinate(prjProjection, x)));
+                holePositions.ForEach(x => holeCoors.Add(_GetPositionCoordinate(prjProjection, x)));
                 // Rings are passed to LinearRing as given, without closing them, so callers must
                 // supply rings whose first and last positions match.
                 holes.Add(new LinearRing(holeCoors.ToArray()));
@@ -55,7 +55,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.DataParser
         /// With no projection the position is copied unchanged; with one, X and Y are converted to
         /// the external projection and any Z is dropped.
         /// </summary>
-        private static Coordinate _GetPostionCoordinate(PrjProjection prjProjection, Position pos)
+        private static Coordinate _GetPositionCoordinate(PrjProjection prjProjection, Position pos)
         {
             if (prjProjection != null)
             {
@@ -79,7 +79,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.DataParser
         /// </summary>
         public static string GetWKTFromServiceGeometry(PrjProjection prjProjection,IGeometry geometry)
         {
-            String wellKnowText;
+            String wellKnownText;
             // The Type string is matched exactly and case-sensitively; any other value, including
             // lower-case names, throws NotSupportedException.
             switch (geometry.Type)
@@ -87,120 +87,120 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.DataParser
                 case "Point":
                     { 
                         Position pos = geometry.Coordinates;
-                        IPoint point =  _geometryFactory.CreatePoint(_GetPostionCoordinate(prjProjection, pos));                        
-                        wellKnowText = _wktWriter.Write(point);
+                        IPoint point =  _geometryFactory.CreatePoint(_GetPositionCoordinate(prjProjection, pos));                        
+                        wellKnownText = _wktWriter.Write(point);
                         break;
                     }
                 case "LineString":
                     {
                         List<Position> positions = geometry.Coordinates;
                         List<ICoordinate> coordinates = new List<ICoordinate>();
-                        positions.ForEach(x =>  coordinates.Add(_GetPostionCoordinate(prjProjection, x)));
+                        positions.ForEach(x =>  coordinates.Add(_GetPositionCoordinate(prjProjection, x)));
                         ILineString lineString = _geometryFactory.CreateLineString(coordinates.ToArray());
-                        wellKnowText = _wktWriter.Write(lineString);
+                        wellKnownText = _wktWriter.Write(lineString);
                         break;
                     }
                 case "Polygon":
                     {
                         // Ring 0 is the outer shell and every later ring is a hole; an empty ring
                         // list throws on the index.
-                        List<List<Position>> polygonPostions = geometry.Coordinates;
+                        List<List<Position>> polygonPositions = geometry.Coordinates;
                         List<ICoordinate> shell = new List<ICoordinate>();
                         List<ILinearRing> holes = new List<ILinearRing>();
-                        polygonPostions[0].ForEach(x => shell.Add(_GetPostionCoordinate(prjProjection, x)));
-                        for (int i = 1; i < polygonPostions.Count; i++)
+                        polygonPositions[0].ForEach(x => shell.Add(_GetPositionCoordinate(prjProjection, x)));
+                        for (int i = 1; i < polygonPositions.Count; i++)
                         {
-                            List<Position> postions = polygonPostions[i];
+                            List<Position> holePositions = polygonPositions[i];
                             List<ICoordinate> holeCoors = new List<ICoordinate>();
-                            postions.ForEach(x => holeCoors.Add(_GetPostionCoordinate(prjProjection, x)));
+                            holePositions.ForEach(x => holeCoors.Add(_GetPositionCoordinate(prjProjection, x)));
                             holes.Add(new LinearRing(holeCoors.ToArray()));
 
                         }
                         IPolygon polygon = _geometryFactory.CreatePolygon(new LinearRing(shell.ToArray()), holes.ToArray());
-                        wellKnowText = _wktWriter.Write(polygon);
+                        wellKnownText = _wktWriter.Write(polygon);
                         break;
                     }
                 case "MultiPoint":
                     {
-                        List<Position> postions = geometry.Coordinates;
+                        List<Position> positions = geometry.Coordinates;
                         List<ICoordinate> coordinates = new List<ICoordinate>();
-                        postions.ForEach(x => coordinates.Add(_GetPostionCoordinate(prjProjection, x)));
+                        positions.ForEach(x => coordinates.Add(_GetPositionCoordinate(prjProjection, x)));
                         IMultiPoint multiPoint = _geometryFactory.CreateMultiPoint(coordinates.ToArray());                        
-                        wellKnowText = _wktWriter.Write(multiPoint);
+                        wellKnownText = _wktWriter.Write(multiPoint);
                         break;
                     }
                 case "MultiLineString":
                     {
-                        List<List<Position>> multiLinePostions = geometry.Coordinates;
-                        List<ILineString> coordinates = new List<ILineString>();
-                        multiLinePostions.ForEach(x =>
+                        List<List<Position>> multiLinePositions = geometry.Coordinates;
+                        List<ILineString> lineStrings = new List<ILineString>();
+                        multiLinePositions.ForEach(x =>
                         {
-                            List<ICoordinate> postions = new List<ICoordinate>();
+                            List<ICoordinate> lineCoordinates = new List<ICoordinate>();
                             foreach (var item in x)
                             {
-                                postions.Add(_GetPostionCoordinate(prjProjection, item));
+                                lineCoordinates.Add(_GetPositionCoordinate(prjProjection, item));
                             }
-                            coordinates.Add(new LineString(postions.ToArray()));
+                            lineStrings.Add(new LineString(lineCoordinates.ToArray()));
                         });
                         
-                        IMultiLineString multiLineString = _geometryFactory.CreateMultiLineString(coordinates.ToArray());
-                        wellKnowText = _wktWriter.Write(multiLineString);
+                        IMultiLineString multiLineString = _geometryFactory.CreateMultiLineString(lineStrings.ToArray());
+                        wellKnownText = _wktWriter.Write(multiLineString);
                         break;
                     }
                 case "MultiPolygon":
                     {
                         List<IPolygon> polygons = new List<IPolygon>();
-                        List<List<List<Position>>> multipolygonPostions = geometry.Coordinates;
-                        multipolygonPostions.ForEach(x =>
+                        List<List<List<Position>>> multipolygonPositions = geometry.Coordinates;
+                        multipolygonPositions.ForEach(x =>
                         {
                             polygons.Add( _GetPolygon(prjProjection, x));
                         });
                         
                         IMultiPolygon multiPolygon = _geometryFactory.CreateMultiPolygon(polygons.ToArray());
-                        wellKnowText = _wktWriter.Write(multiPolygon);
+                        wellKnownText = _wktWriter.Write(multiPolygon);
                         break;
                     }
                 default:
                     throw new NotSupportedException("Geometry is not supported.");
             }
 
-            return wellKnowText;
+            return wellKnownText;
         }
 
         /// <summary>
         /// Decides the type by keyword search only and never parses the text, so malformed
         /// coordinates are not detected here.
         /// </summary>
-        public static string GetServiceGeometryType(string wellKonwText)
+        public static string GetServiceGeometryType(string wellKnownText)
         {
             // Order matters because each test is a substring match: "MULTIPOLYGON" contains
             // "POLYGON" and "MULTIPOINT" contains "POINT", so the multi forms must be tested first
             // or they would be reported as their single forms.
-            if (wellKonwText.Contains("MULTIPOLYGON"))
+            if (wellKnownText.Contains("MULTIPOLYGON"))
             {
                 return "MultiPolygon";
             }
-            else if (wellKonwText.Contains("MULTILINESTRING"))
+            else if (wellKnownText.Contains("MULTILINESTRING"))
             {
                 return "MultiLineString";
             }
-            else if (wellKonwText.Contains("MULTIPOINT"))
+            else if (wellKnownText.Contains("MULTIPOINT"))
             {
                 return "MultiPoint";
             }
-            else if (wellKonwText.Contains("POLYGON"))
+            else if (wellKnownText.Contains("POLYGON"))
             {
                 return "Polygon";
             }
-            else if (wellKonwText.Contains("LINESTRING"))
+            else if (wellKnownText.Contains("LINESTRING"))
             {
                 return "LineString";
             }
-            else if (wellKonwText.Contains("POINT"))
+            else if (wellKnownText.Contains("POINT"))
             {
                 return "Point";
             }
-            else if (wellKonwText.Contains("EMPTY"))
+            else if (wellKnownText.Contains("EMPTY"))
             {
                 return null;
             }
@@ -251,12 +251,12 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.DataParser
                 serviceGeometry.Coordinates.Add(shell);
                 foreach (ILineString hole in ((IPolygon)geometry).Holes)
                 {
-                    List<Position> holePostions = new List<Position>();
+                    List<Position> holePositions = new List<Position>();
                     foreach (ICoordinate coordinate in hole.Coordinates)
                     {
-                        holePostions.Add(new Position(coordinate.X, coordinate.Y));
+                        holePositions.Add(new Position(coordinate.X, coordinate.Y));
                     }
-                    serviceGeometry.Coordinates.Add(holePostions);
+                    serviceGeometry.Coordinates.Add(holePositions);
 
                 }
 
@@ -274,12 +274,12 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.DataParser
                 serviceGeometry = new LANNOLOR.Services.GIS.MultiLineString();
                 foreach (GeoAPI.Geometries.IGeometry geo in ((IMultiLineString)geometry).Geometries)
                 {
-                    List<Position> postions = new List<Position>();
+                    List<Position> positions = new List<Position>();
                     foreach (ICoordinate coordinate in geo.Coordinates)
                     {
-                        postions.Add(new Position(coordinate.X, coordinate.Y));
+                        positions.Add(new Position(coordinate.X, coordinate.Y));
                     }
-                    serviceGeometry.Coordinates.Add(postions);
+                    serviceGeometry.Coordinates.Add(positions);
                 }
             }
             else if (geometry is IMultiPolygon)

@@ -27,10 +27,10 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.DataParser
         private string _GetDefaultPfsConfigFile(string filePath)
         {
             var result = string.Empty;
-            var extention = Path.GetExtension(filePath);
-            if (extention != null)
+            var extension = Path.GetExtension(filePath);
+            if (extension != null)
             {
-                var ext = extention.TrimStart('.');
+                var ext = extension.TrimStart('.');
                 switch (ext)
                 {
                     case "mdb":
