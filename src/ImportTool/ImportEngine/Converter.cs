@@ -209,24 +209,24 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
         {
             // The node table's renamed MUIDs are written into the link tables that reference
             // nodes.
-            IMSMNodeTable smNodeTable = null;
+            IMSMNodeTable nodeTable = null;
             //if Nodes table has been renamed, we need to post-update the changed MUIDs.
             foreach (KeyValuePair<IMUTable, Dictionary<string, string>> renamedMuids in _tableMuidRenamedCache)
             {
                 // Only the first node table found in the cache is used.
                 if (renamedMuids.Key is IMSMNodeTable)
                 {
-                    smNodeTable = renamedMuids.Key as IMSMNodeTable;
+                    nodeTable = renamedMuids.Key as IMSMNodeTable;
                     break;
                 } 
             }
 
-            if (smNodeTable != null)
+            if (nodeTable != null)
             {
-                var nodeMuids = _tableMuidRenamedCache[(IMUTable)smNodeTable];
+                var nodeMuids = _tableMuidRenamedCache[(IMUTable)nodeTable];
                 foreach (var fromTolinkGroup in _mappingGroups)
                 {
-                    if (((IMUTable)smNodeTable).DataTables.GetCSTable(fromTolinkGroup.TargetTableName) is IMUFromToNodesTable)
+                    if (((IMUTable)nodeTable).DataTables.GetCSTable(fromTolinkGroup.TargetTableName) is IMUFromToNodesTable)
                     {
                         {
                             var fromMapping = fromTolinkGroup.Mappings.Find(x => x.TargetColumn == "_FromNodeID");
@@ -237,7 +237,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                                     // The old value is passed as a "column=value" condition, so
                                     // only rows that still hold the old MUID are changed.
                                     var oldValue = string.Format("_FromNodeID={0}", muidpair.Key);
-                                    ((BaseDataSource)((IMUTable)smNodeTable).DataTables.DataSource).UpdateStringsWhere(fromTolinkGroup.TargetTableName, "_FromNodeID", muidpair.Value, oldValue, null);
+                                    ((BaseDataSource)((IMUTable)nodeTable).DataTables.DataSource).UpdateStringsWhere(fromTolinkGroup.TargetTableName, "_FromNodeID", muidpair.Value, oldValue, null);
                                 }
                             }
                             var toMapping = fromTolinkGroup.Mappings.Find(x => x.TargetColumn == "_ToNodeID");
@@ -246,7 +246,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                                 foreach (var muidpair in nodeMuids)
                                 {
                                     var oldValue = string.Format("_ToNodeID={0}", muidpair.Key);
-                                    ((BaseDataSource)((IMUTable)smNodeTable).DataTables.DataSource).UpdateStringsWhere(fromTolinkGroup.TargetTableName, "_ToNodeID", muidpair.Value, oldValue, null);
+                                    ((BaseDataSource)((IMUTable)nodeTable).DataTables.DataSource).UpdateStringsWhere(fromTolinkGroup.TargetTableName, "_ToNodeID", muidpair.Value, oldValue, null);
                                 }
                             }
                         }
@@ -318,21 +318,21 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                         // The snap tolerance defaults to 0.1 and stays at that value when no
                         // SnapTolerance entry is given; a value that fails to parse becomes 0,
                         // because TryParse sets its output to 0 on failure.
-                        var snaptole = 0.1;
-                        var isfromcon = false;
+                        var snapTolerance = 0.1;
+                        var geoFromConnection = false;
                         if (JobTopologies.ContainsKey("SnapTolerance"))
                         {
-                            double.TryParse(JobTopologies["SnapTolerance"].TopologyValue, out snaptole);
+                            double.TryParse(JobTopologies["SnapTolerance"].TopologyValue, out snapTolerance);
                         }
                         if (JobTopologies.ContainsKey("GeoFromConnection"))
                         {
-                            bool.TryParse(JobTopologies["GeoFromConnection"].TopologyValue, out isfromcon);
+                            bool.TryParse(JobTopologies["GeoFromConnection"].TopologyValue, out geoFromConnection);
                         }
                         foreach (var groupMapping in _mappingGroups)
                         {
                             // Topology post-processing runs inside the same transaction, so a
                             // snapping failure also undoes the imported rows.
-                            groupMapping.PostProcess(source, targetContainer, snaptole, isfromcon);
+                            groupMapping.PostProcess(source, targetContainer, snapTolerance, geoFromConnection);
                         }
                     }
 
@@ -394,15 +394,15 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                 statusTable.UpdateStatusCodeCache();
             }
 
-            foreach (MappingGroup t in _mappingGroups)
+            foreach (MappingGroup groupMapping in _mappingGroups)
             {
-                _InitMappingGroupProgressHandler(t);
-                t.Validation(source, target);
-                validationMsg.AddRange(t.ValidationMessage);
+                _InitMappingGroupProgressHandler(groupMapping);
+                groupMapping.Validation(source, target);
+                validationMsg.AddRange(groupMapping.ValidationMessage);
 
-                if (t.GeometryMapping != null)
-                    validationMsg.AddRange(t.GeometryMapping.ValidationMessage);
-                foreach (Mapping mapping in t.Mappings)
+                if (groupMapping.GeometryMapping != null)
+                    validationMsg.AddRange(groupMapping.GeometryMapping.ValidationMessage);
+                foreach (Mapping mapping in groupMapping.Mappings)
                 {
                     validationMsg.AddRange(mapping.ValidationMessage);
                 }
@@ -600,66 +600,63 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                         TransferMode = transferMode
                     };
 
-                    var geoMappingsToParse = new Dictionary<MathExpression, string>();
-                    var geoConstantMappingsToParse = new Dictionary<string, string>();
+                    var geoExpressionMappingsToParse = new Dictionary<MathExpression, string>();
+                    var geoMappingsToParse = new Dictionary<string, string>();
 
-                    foreach (var dict in jobDetail.SectionProps.FindAll(x => x.TableNodeType == TableNodeType.AssignmentItem))
+                    foreach (var assignment in jobDetail.SectionProps.FindAll(x => x.TableNodeType == TableNodeType.AssignmentItem))
                     {
                         #region Fields mapping analysis
 
-                        if (string.IsNullOrEmpty(dict.Value))
+                        if (string.IsNullOrEmpty(assignment.Value))
                             continue;
 
                         // A property that names a job variable is mapped to that variable, and
                         // this check comes before the MUID and geometry checks.
-                        if (convert.JobVariables.ContainsKey(dict.Property))//Variables
+                        if (convert.JobVariables.ContainsKey(assignment.Property))//Variables
                         {
-                            if (dict.IsExpression)
-                                group.Mappings.Add(new Mapping(new MathExpression(dict.Value), convert.JobVariables[dict.Property]) { Converter = convert });
+                            if (assignment.IsExpression)
+                                group.Mappings.Add(new Mapping(new MathExpression(assignment.Value), convert.JobVariables[assignment.Property]) { Converter = convert });
                             else
-                                group.Mappings.Add(new Mapping(dict.Value, convert.JobVariables[dict.Property]) { Converter = convert });
+                                group.Mappings.Add(new Mapping(assignment.Value, convert.JobVariables[assignment.Property]) { Converter = convert });
                         }
                         //Primary key(MUID) mappings
-                        else if (dict.Property.ToLower() == "muid")
+                        else if (assignment.Property.ToLower() == "muid")
                         {
-                            if (dict.IsExpression)
-                                group.PrimaryMapping = new Mapping(new MathExpression(dict.Value), dict.Property) { Converter = convert };
+                            if (assignment.IsExpression)
+                                group.PrimaryMapping = new Mapping(new MathExpression(assignment.Value), assignment.Property) { Converter = convert };
                             else
-                                group.PrimaryMapping = new Mapping(dict.Value, dict.Property) { Converter = convert };
+                                group.PrimaryMapping = new Mapping(assignment.Value, assignment.Property) { Converter = convert };
                         }
                         else //Normal property mappings
                         {
-                            string targetField = dict.Property;
+                            string targetField = assignment.Property;
                             //1.const mapping
                             if (!_IsGeometryConstField(targetField))
                             {
                                 Mapping mapping;
-                                if (dict.IsExpression)
-                                    mapping = new Mapping(new MathExpression(dict.Value), dict.Property) { Converter = convert };
+                                if (assignment.IsExpression)
+                                    mapping = new Mapping(new MathExpression(assignment.Value), assignment.Property) { Converter = convert };
                                 else
-                                    mapping = new Mapping(dict.Value, dict.Property) { Converter = convert };
+                                    mapping = new Mapping(assignment.Value, assignment.Property) { Converter = convert };
 
                                 group.Mappings.Add(mapping); //TargetColumn = targetField
                             }
-                            else  //2.Geometry filed mapping
+                            else  //2.Geometry field mapping
                             {
                                 //accumulate geometry mapping first  
-                                if (!dict.IsExpression)
-                                    geoConstantMappingsToParse.Add(dict.Value, dict.Property);
+                                if (!assignment.IsExpression)
+                                    geoMappingsToParse.Add(assignment.Value, assignment.Property);
                                 else
-                                    geoMappingsToParse.Add(new MathExpression(dict.Value), dict.Property);
+                                    geoExpressionMappingsToParse.Add(new MathExpression(assignment.Value), assignment.Property);
                             }
                         }
 
                         #endregion
                     }
 
-                    if (geoMappingsToParse.Count > 0 || geoConstantMappingsToParse.Count > 0)
+                    if (geoExpressionMappingsToParse.Count > 0 || geoMappingsToParse.Count > 0)
                     {
-                        // The constant and expression dictionaries are passed in the opposite
-                        // order from the table-mapping overload, matching the constructor's
-                        // parameter order.
-                        group.GeometryMapping = new GeoMapping(geoConstantMappingsToParse, geoMappingsToParse);
+                        group.GeometryMapping = new GeoMapping(geoMappingsToParse, geoExpressionMappingsToParse);
                     }
                     convert.MappingGroups.Add(group);
                 }

@@ -45,10 +45,10 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 
         public override bool Equals(object obj)
         {
-            var tmp = obj as DistinctDataMapping;
-            if (tmp == null || tmp.Key.Count != _keys.Count) return false;
+            var other = obj as DistinctDataMapping;
+            if (other == null || other.Key.Count != _keys.Count) return false;
             var isEqual = true;
-            foreach (var kv in tmp.Key)
+            foreach (var kv in other.Key)
             {
                 if (!_keys.ContainsKey(kv.Key) || !Equals(_keys[kv.Key], kv.Value))
                 {

@@ -31,26 +31,26 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
         public static bool ValidateExpression(string expressionTerm, Dictionary<string, DbType> columns, Type expectedType = null)
         {
             var validateExp = new MathExpression(expressionTerm);
-            foreach (var s in columns)
+            foreach (var column in columns)
             {
-                switch (s.Value)
+                switch (column.Value)
                 {
                     case DbType.Double:
                     case DbType.Single:
-                        validateExp.AddVariable(_factory.CreateVariable<double>(s.Key));
+                        validateExp.AddVariable(_factory.CreateVariable<double>(column.Key));
                         break;
                     case DbType.DateTime:
                     case DbType.Time:
-                        validateExp.AddVariable(_factory.CreateVariable<DateTime>(s.Key));
+                        validateExp.AddVariable(_factory.CreateVariable<DateTime>(column.Key));
                         break;
                     case DbType.Int32:
-                        validateExp.AddVariable(_factory.CreateVariable<int>(s.Key));
+                        validateExp.AddVariable(_factory.CreateVariable<int>(column.Key));
                         break;
                     case DbType.Boolean:
-                        validateExp.AddVariable(_factory.CreateVariable<bool>(s.Key));
+                        validateExp.AddVariable(_factory.CreateVariable<bool>(column.Key));
                         break;
                     case DbType.String:
-                        validateExp.AddVariable(_factory.CreateVariable<string>(s.Key));
+                        validateExp.AddVariable(_factory.CreateVariable<string>(column.Key));
                         break;
                     default:
                         throw new Exception("unsupported type");

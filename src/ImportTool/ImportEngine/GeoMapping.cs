@@ -22,7 +22,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 		/// </summary>
 		private readonly Dictionary<string, string> _srcTgtCoordinateMapping;
 		private readonly Dictionary<MathExpression, string> _srcExpressTargetColumnMapping;
-		private readonly Dictionary<MathExpression, Dictionary<ExpressionVariable, string>> _expVariableToColumnNumberDictionary = new Dictionary<MathExpression, Dictionary<ExpressionVariable, string>>();
+		private readonly Dictionary<MathExpression, Dictionary<ExpressionVariable, string>> _expVariableToColumnNameDictionary = new Dictionary<MathExpression, Dictionary<ExpressionVariable, string>>();
 		private readonly List<ValidationMessage> _validationMsg = new List<ValidationMessage>();
 		/// <summary>
 		/// True means coordinate columns (X/Y or FromX/FromY/ToX/ToY); false means one WKT or WKB
@@ -81,7 +81,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 		{
 			// Every variable is checked rather than stopping at the first miss, so the message
 			// lists all missing names, comma separated.
-			var flag = true;
+			var isValidExpr = true;
 			var strBuilder = new StringBuilder();
 			if (expression != null)
 			{
@@ -90,13 +90,13 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 					if (!table.ColumnNames.Contains(varName))
 					{
 						strBuilder.Append(varName).Append(",");
-						flag = false;
+						isValidExpr = false;
 					}
 				}
 			}
 
 			msg = strBuilder.ToString().TrimEnd(',');
-			return flag;
+			return isValidExpr;
 		}
 
 		#region ValidationMessage
@@ -133,7 +133,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 			// Messages and variable bindings from an earlier run are dropped, so calling this
 			// again binds each expression afresh.
 			_validationMsg.Clear();
-			_expVariableToColumnNumberDictionary.Clear();
+			_expVariableToColumnNameDictionary.Clear();
 			InitializeSource(source);
 		}
 
@@ -156,7 +156,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 						var sourceColIndex = source.GetColumnIndex(x);
 						if (sourceColIndex != -1)
 						{
-							//create variable for math expression, set it with column number
+							//create variable for math expression, set it with column name
 							ExpressionVariable v;
 
 							var dataType = source.GetColumnType(x);
@@ -190,7 +190,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 					// Compile after every variable is added so that Evaluate on each row reuses
 					// the compiled form.
 					expression.Compile(); //very important for the performance - compile the expression before using it to evaluate
-					_expVariableToColumnNumberDictionary.Add(expression, dicVariableToHeaderText);
+					_expVariableToColumnNameDictionary.Add(expression, dicVariableToHeaderText);
 				}
 			}
 		}
@@ -216,7 +216,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 
 			if (_srcExpressTargetColumnMapping != null && _srcExpressTargetColumnMapping.Count > 0)
 			{
-				foreach (var expressionVariables in _expVariableToColumnNumberDictionary)
+				foreach (var expressionVariables in _expVariableToColumnNameDictionary)
 				{
 					foreach (var variable in expressionVariables.Value)
 					{

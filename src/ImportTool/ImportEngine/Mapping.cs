@@ -90,7 +90,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
         /// <returns></returns>
         public bool CheckExpressionVariable(ADataTable table, out string msg)
         {
-            bool isvalidExpr = true;
+            bool isValidExpr = true;
             var sb = new System.Text.StringBuilder();
             if (_sourceExpression != null)
             {
@@ -99,12 +99,12 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                     if (table.GetColumnIndex(varName) == -1 && !_converter.JobVariables.ContainsKey(varName))
                     {
                         sb.Append(varName).Append(",");
-                        isvalidExpr = false;
+                        isValidExpr = false;
                     }
                 }
             }
             msg = sb.ToString().TrimEnd(',');
-            return isvalidExpr;
+            return isValidExpr;
         }
 
         public Type MappingReturnType
@@ -461,8 +461,8 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                     }
                     else
                     {
-                        var warningMsg = string.Format(Resources.Mapping_convert_failed, sourceRow.Table.TableName, _sourceColumn, _targetColumn, strError);
-                        validationMsgEntry = new ValidationMessage(MsgPriority.Error, warningMsg, sourceRow.Table.TableName, _sourceColumn);
+                        var errorMsg = string.Format(Resources.Mapping_convert_failed, sourceRow.Table.TableName, _sourceColumn, _targetColumn, strError);
+                        validationMsgEntry = new ValidationMessage(MsgPriority.Error, errorMsg, sourceRow.Table.TableName, _sourceColumn);
                     }
                     _AddValidationMessage(validationMsgEntry, muid);
                 }

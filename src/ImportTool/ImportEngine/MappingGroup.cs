@@ -935,10 +935,10 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                     }
                     if (coordinateField.Count > 0)
                     {
-                        foreach (string temp in coordinateField)
+                        foreach (string siblingField in coordinateField)
                         {
-                            if (!GeometryMapping.SrcExpressionTargetMappings.ContainsValue(temp) &&
-                                !GeometryMapping.SrcTargetCoordinateMappings.ContainsValue(temp))
+                            if (!GeometryMapping.SrcExpressionTargetMappings.ContainsValue(siblingField) &&
+                                !GeometryMapping.SrcTargetCoordinateMappings.ContainsValue(siblingField))
                             {
                                 isRightGeoMapping = false;
                                 break;
@@ -1458,14 +1458,14 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                         muidsWithGeometry.Remove(objectsForMUID.Key);
                         if (!resultStop[0])
                         {
-                            Point2D nodeCoordinate = points[0];
+                            Point2D startNodeCoordinate = points[0];
                             if (nodeTable != null)
                             {
-                                var nodeMuid = nodeTable.CreateUniqueMuid();
+                                var startNodeMuid = nodeTable.CreateUniqueMuid();
                                 nodeTable.Insert(nodeTable.CreateRowData(
-                                    new List<Point2D>() { nodeCoordinate }, nodeMuid), null, true);
-                                val.Add("_FromNodeID", nodeMuid);
-                                var connectableLinks = _FindLinkMuidWithIn(muidsWithGeometry, nodeCoordinate, distance);
+                                    new List<Point2D>() { startNodeCoordinate }, startNodeMuid), null, true);
+                                val.Add("_FromNodeID", startNodeMuid);
+                                var connectableLinks = _FindLinkMuidWithIn(muidsWithGeometry, startNodeCoordinate, distance);
                                 foreach (var linkInfo in connectableLinks)
                                 {
                                     if (linkInfo.Value)
@@ -1473,12 +1473,12 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                                         // The shared record is updated too, so a later link whose
                                         // end was attached here does not get a second node at the
                                         // same spot.
-                                        fromToNodeTable.SetValue(linkInfo.Key, "_FromNodeID", nodeMuid);
+                                        fromToNodeTable.SetValue(linkInfo.Key, "_FromNodeID", startNodeMuid);
                                         muidNodeRecord[linkInfo.Key][0] = true;
                                     }
                                     else
                                     {
-                                        fromToNodeTable.SetValue(linkInfo.Key, "_ToNodeID", nodeMuid);
+                                        fromToNodeTable.SetValue(linkInfo.Key, "_ToNodeID", startNodeMuid);
                                         muidNodeRecord[linkInfo.Key][1] = true;
                                     }
                                 }
@@ -1486,24 +1486,24 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                         }
                         if (!resultStop[1])
                         {
-                            Point2D nodeCoordinate1 = points[1];
+                            Point2D endNodeCoordinate = points[1];
                             if (nodeTable != null)
                             {
-                                var nodeMuid1 = nodeTable.CreateUniqueMuid();
+                                var endNodeMuid = nodeTable.CreateUniqueMuid();
                                 nodeTable.Insert(nodeTable.CreateRowData(
-                                    new List<Point2D>() { nodeCoordinate1 }, nodeMuid1), null, true);
-                                val.Add("_ToNodeID", nodeMuid1);
-                                var connectableLinks = _FindLinkMuidWithIn(muidsWithGeometry, nodeCoordinate1, distance);
+                                    new List<Point2D>() { endNodeCoordinate }, endNodeMuid), null, true);
+                                val.Add("_ToNodeID", endNodeMuid);
+                                var connectableLinks = _FindLinkMuidWithIn(muidsWithGeometry, endNodeCoordinate, distance);
                                 foreach (var linkInfo in connectableLinks)
                                 {
                                     if (linkInfo.Value)
                                     {
-                                        fromToNodeTable.SetValue(linkInfo.Key, "_FromNodeID", nodeMuid1);
+                                        fromToNodeTable.SetValue(linkInfo.Key, "_FromNodeID", endNodeMuid);
                                         muidNodeRecord[linkInfo.Key][0] = true;
                                     }
                                     else
                                     {
-                                        fromToNodeTable.SetValue(linkInfo.Key, "_ToNodeID", nodeMuid1);
+                                        fromToNodeTable.SetValue(linkInfo.Key, "_ToNodeID", endNodeMuid);
                                         muidNodeRecord[linkInfo.Key][1] = true;
                                     }
                                 }
@@ -1584,15 +1584,15 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                     //ToMap and FromMap cannot be mapped at the same time,or just set one.
                     //联机和关联必须设置一个..
                     //update what_Node with global or node
-                    bool needNodeConnectivity = _mappings.Exists(x => x.TargetColumn == "_FromNodeID");
-                    bool needNodeConnectivity1 = _mappings.Exists(x => x.TargetColumn == "_ToNodeID");
-                    if (!needNodeConnectivity && !needNodeConnectivity1)
+                    bool needFromNodeConnectivity = _mappings.Exists(x => x.TargetColumn == "_FromNodeID");
+                    bool needToNodeConnectivity = _mappings.Exists(x => x.TargetColumn == "_ToNodeID");
+                    if (!needFromNodeConnectivity && !needToNodeConnectivity)
                     {
                         updateAction = ConnectivityUpdateAction.UsingGlobal;
                     }
                     else
                     {
-                        updateAction = needNodeConnectivity
+                        updateAction = needFromNodeConnectivity
                             ? ConnectivityUpdateAction.UsingNodeId
                             : ConnectivityUpdateAction.UsingNodeId1;
                     }

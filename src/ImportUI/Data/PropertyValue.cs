@@ -93,14 +93,14 @@ namespace LANNOLOR.Amelia.Tools.ImportUI.Data
         {
             get
             {
-                object s;
+                object value;
                 // A missing key means false; a stored non-bool value makes the cast below throw.
-                var v = this.TableNodeProperties.TryGetValue(TableNodeExtensionPropertyConstString.IsExpression, out s);
-                if (!v)
+                var found = this.TableNodeProperties.TryGetValue(TableNodeExtensionPropertyConstString.IsExpression, out value);
+                if (!found)
                 {
                     return false;
                 }
-                return (bool)s;
+                return (bool)value;
             }
             set
             {
@@ -135,11 +135,11 @@ namespace LANNOLOR.Amelia.Tools.ImportUI.Data
         {
             get
             {
-                object s = null;
+                object value = null;
                 // A null name returns null instead of reaching TryGetValue, which would throw on a
                 // null key.
-                var v = extensionProp != null && this.TableNodeProperties.TryGetValue(extensionProp, out s);
-                return v ? s : null;
+                var found = extensionProp != null && this.TableNodeProperties.TryGetValue(extensionProp, out value);
+                return found ? value : null;
             }
         }
 

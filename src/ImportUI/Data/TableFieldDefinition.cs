@@ -19,12 +19,12 @@ namespace LANNOLOR.Amelia.Tools.ImportUI.Data
         public const string EndX = "ToX";
         public const string EndY = "ToY";
 
-        public static bool IsGeometryField(DataColumn dt)
+        public static bool IsGeometryField(DataColumn column)
         {
             // Column names match exactly and case-sensitively, so "x" or "Geometry" are not
             // treated as geometry columns.
-            return dt.ColumnName == Geometry || dt.ColumnName == GeoX || dt.ColumnName == GeoY ||
-                   dt.ColumnName == StartX || dt.ColumnName == StartY || dt.ColumnName == EndX || dt.ColumnName == EndY;
+            return column.ColumnName == Geometry || column.ColumnName == GeoX || column.ColumnName == GeoY ||
+                   column.ColumnName == StartX || column.ColumnName == StartY || column.ColumnName == EndX || column.ColumnName == EndY;
         }
 
         /// <summary>
@@ -33,15 +33,15 @@ namespace LANNOLOR.Amelia.Tools.ImportUI.Data
         /// </summary>
         public static IGeometry GetServiceGeometry(DataRow dr)
         {
-            var ds = dr.Table.Columns;
+            var columns = dr.Table.Columns;
 
-            if (ds.IndexOf(Geometry) != -1 )
+            if (columns.IndexOf(Geometry) != -1 )
             {
                 // A DBNull value turns into an empty string here before parsing.
                 return ImportTool.ImportEngine.DataParser.ImportGeoApi.GetServiceGeometryFromWKT(dr[Geometry].ToString());
             }
             
-            if ( ds.IndexOf(ConstField.GeoX) != -1 && ds.IndexOf(ConstField.GeoY) != -1)
+            if ( columns.IndexOf(ConstField.GeoX) != -1 && columns.IndexOf(ConstField.GeoY) != -1)
             {
                 // The unboxing cast requires the column values to be double exactly; an int,
                 // decimal or DBNull value throws InvalidCastException.

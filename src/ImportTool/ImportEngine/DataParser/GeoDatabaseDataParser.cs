@@ -16,9 +16,9 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.DataParser
     {
         private string _gdbFilePath;
 
-        public GeoDatabaseDataParser(string shapeFilePath)
+        public GeoDatabaseDataParser(string gdbFilePath)
         {
-            _gdbFilePath = shapeFilePath;
+            _gdbFilePath = gdbFilePath;
         }
 
         #region Implementation of IEngineDataParser

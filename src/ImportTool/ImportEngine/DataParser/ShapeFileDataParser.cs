@@ -48,9 +48,9 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.DataParser
             foreach (var entity in entities)
             {
                 var dataTable = new DataTable(entity.Name);
-                foreach (var dt in entity.Attributes)
+                foreach (var attribute in entity.Attributes)
                 {
-                    var dc = new DataColumn(dt.Name, dt.DataType);
+                    var dc = new DataColumn(attribute.Name, attribute.DataType);
                     dataTable.Columns.Add(dc);
                 }
 

@@ -65,22 +65,22 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.DataParser
                             List<int> columnIndexList = new List<int>();
                             for (int j = 0; j < colCnt; j++)
                             {
-                                string text = datas[0, j] != null ? datas[0, j].ToString() : null;
+                                string header = datas[0, j] != null ? datas[0, j].ToString() : null;
                                 Type colType = null;
                                 // A header that repeats an earlier column name is blanked, so that
                                 // column is skipped instead of making Columns.Add throw on a
                                 // duplicate.
-                                if (!string.IsNullOrEmpty(text) && dt.Columns.Contains(text))
+                                if (!string.IsNullOrEmpty(header) && dt.Columns.Contains(header))
                                 {
-                                    text = null;
+                                    header = null;
                                 }
-                                if (text != null)
+                                if (header != null)
                                 {
                                     // Only headers ending in "(string)" or "(text)", in any case
                                     // and ignoring outer spaces, force a string column; every
                                     // other column stays typed as object and keeps whatever cell
                                     // value was read.
-                                    if (text.Trim().EndsWith("(string)", true, System.Globalization.CultureInfo.CurrentUICulture) || text.Trim().EndsWith("(text)", true, System.Globalization.CultureInfo.CurrentUICulture))
+                                    if (header.Trim().EndsWith("(string)", true, System.Globalization.CultureInfo.CurrentUICulture) || header.Trim().EndsWith("(text)", true, System.Globalization.CultureInfo.CurrentUICulture))
                                     {
                                         colType = typeof(string);
                                     }
@@ -89,9 +89,9 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.DataParser
                                 {
                                     colType = typeof(object);
                                 }
-                                if (!string.IsNullOrEmpty(text))
+                                if (!string.IsNullOrEmpty(header))
                                 {
-                                    DataColumn dc = new DataColumn(text, colType);
+                                    DataColumn dc = new DataColumn(header, colType);
                                     dt.Columns.Add(dc);
                                     // columnIndexList maps each table column back to its sheet
                                     // column. For example, headers "A", empty, "B" give table

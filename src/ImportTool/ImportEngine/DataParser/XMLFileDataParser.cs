@@ -139,36 +139,36 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine.DataParser
             {
                 if (type == typeof(double))
                 {
-                    double valueD;
+                    double parsedValue;
                     // Parsing uses the current culture, so for example "1,5" may read as 1.5 or
                     // fail, depending on the machine's settings.
-                    if (double.TryParse(value, out valueD))
+                    if (double.TryParse(value, out parsedValue))
                     {
-                        defaultValue = valueD;
+                        defaultValue = parsedValue;
                     }
                 }
                 else if (type == typeof(int))
                 {
-                    int valueD;
-                    if (int.TryParse(value, out valueD))
+                    int parsedValue;
+                    if (int.TryParse(value, out parsedValue))
                     {
-                        defaultValue = valueD;
+                        defaultValue = parsedValue;
                     }
                 }
                 else if (type == typeof(bool))
                 {
-                    bool valueD;
-                    if (bool.TryParse(value, out valueD))
+                    bool parsedValue;
+                    if (bool.TryParse(value, out parsedValue))
                     {
-                        defaultValue = valueD;
+                        defaultValue = parsedValue;
                     }
                 }
                 else
                 {
-                    float valueD;
-                    if (type == typeof(float) && float.TryParse(value, out valueD))
+                    float parsedValue;
+                    if (type == typeof(float) && float.TryParse(value, out parsedValue))
                     {
-                        defaultValue = valueD;
+                        defaultValue = parsedValue;
                     }
                 }
             }
