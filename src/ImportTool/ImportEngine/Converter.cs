@@ -223,31 +223,29 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 
             if (nodeTable != null)
             {
-                var nodeMuids = _tableMuidRenamedCache[(IMUTable)nodeTable];
+                var nodeMuids = _tableMuidRenamedCache[nodeTable];
                 foreach (var fromTolinkGroup in _mappingGroups)
                 {
-                    if (((IMUTable)nodeTable).DataTables.GetCSTable(fromTolinkGroup.TargetTableName) is IMUFromToNodesTable)
+                    if (nodeTable.DataTables.GetCSTable(fromTolinkGroup.TargetTableName) is IMUFromToNodesTable)
                     {
+                        var fromMapping = fromTolinkGroup.Mappings.Find(x => x.TargetColumn == "_FromNodeID");
+                        if (fromMapping != null)
                         {
-                            var fromMapping = fromTolinkGroup.Mappings.Find(x => x.TargetColumn == "_FromNodeID");
-                            if (fromMapping != null)
+                            foreach (var muidpair in nodeMuids)
                             {
-                                foreach (var muidpair in nodeMuids)
-                                {
-                                    // The old value is passed as a "column=value" condition, so
-                                    // only rows that still hold the old MUID are changed.
-                                    var oldValue = string.Format("_FromNodeID={0}", muidpair.Key);
-                                    ((BaseDataSource)((IMUTable)nodeTable).DataTables.DataSource).UpdateStringsWhere(fromTolinkGroup.TargetTableName, "_FromNodeID", muidpair.Value, oldValue, null);
-                                }
+                                // The old value is passed as a "column=value" condition, so
+                                // only rows that still hold the old MUID are changed.
+                                var oldValue = string.Format("_FromNodeID={0}", muidpair.Key);
+                                ((BaseDataSource)nodeTable.DataTables.DataSource).UpdateStringsWhere(fromTolinkGroup.TargetTableName, "_FromNodeID", muidpair.Value, oldValue, null);
                             }
-                            var toMapping = fromTolinkGroup.Mappings.Find(x => x.TargetColumn == "_ToNodeID");
-                            if (toMapping != null)
+                        }
+                        var toMapping = fromTolinkGroup.Mappings.Find(x => x.TargetColumn == "_ToNodeID");
+                        if (toMapping != null)
+                        {
+                            foreach (var muidpair in nodeMuids)
                             {
-                                foreach (var muidpair in nodeMuids)
-                                {
-                                    var oldValue = string.Format("_ToNodeID={0}", muidpair.Key);
-                                    ((BaseDataSource)((IMUTable)nodeTable).DataTables.DataSource).UpdateStringsWhere(fromTolinkGroup.TargetTableName, "_ToNodeID", muidpair.Value, oldValue, null);
-                                }
+                                var oldValue = string.Format("_ToNodeID={0}", muidpair.Key);
+                                ((BaseDataSource)nodeTable.DataTables.DataSource).UpdateStringsWhere(fromTolinkGroup.TargetTableName, "_ToNodeID", muidpair.Value, oldValue, null);
                             }
                         }
                     }
@@ -320,13 +318,13 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                         // because TryParse sets its output to 0 on failure.
                         var snapTolerance = 0.1;
                         var geoFromConnection = false;
-                        if (JobTopologies.ContainsKey("SnapTolerance"))
+                        if (JobTopologies.ContainsKey(ImportPropertyJobTopologyConst.JobTopologySnapToleranceName))
                         {
-                            double.TryParse(JobTopologies["SnapTolerance"].TopologyValue, out snapTolerance);
+                            double.TryParse(JobTopologies[ImportPropertyJobTopologyConst.JobTopologySnapToleranceName].TopologyValue, out snapTolerance);
                         }
-                        if (JobTopologies.ContainsKey("GeoFromConnection"))
+                        if (JobTopologies.ContainsKey(ImportPropertyJobTopologyConst.JobTopologyGeoFromConnectionName))
                         {
-                            bool.TryParse(JobTopologies["GeoFromConnection"].TopologyValue, out geoFromConnection);
+                            bool.TryParse(JobTopologies[ImportPropertyJobTopologyConst.JobTopologyGeoFromConnectionName].TopologyValue, out geoFromConnection);
                         }
                         foreach (var groupMapping in _mappingGroups)
                         {

@@ -67,7 +67,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
         {
             try
             {
-                var fullPath = System.IO.Path.GetFullPath(filePath);
+                System.IO.Path.GetFullPath(filePath);
                 return true;
             }
             catch (Exception)

@@ -7,16 +7,16 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 	/// </summary>
 	public class JobVariable
 	{
-		/// <container name="name">Variable Name</container>
+		/// <summary>Variable Name</summary>
 		public string VarName { get; private set; }
-		/// <container name="type">Variable Type</container>
+		/// <summary>Variable Type</summary>
 		public Type VarType { get; private set; }
-		/// <container name="value">Variable Value</container>
+		/// <summary>Variable Value</summary>
 		public object Value { get; set; }
 
-		/// <container name="constructor">
+		/// <summary>
 		/// Variable constructor.
-		/// </container>
+		/// </summary>
 		public JobVariable(string varName, string varType)
 		{
 			VarName = varName;
@@ -46,19 +46,19 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
 		}
 	}
 
-	/// <container name="type">
+	/// <summary>
 	/// Information of topology in the job file.
-	/// </container>
+	/// </summary>
 	public class JobTopology
 	{
-		/// <container name="name">Topology Name</container>
+		/// <summary>Topology Name</summary>
 		public string TopologyName { get; private set; }
-		/// <container name="value">Topology Value</container>
+		/// <summary>Topology Value</summary>
 		public string TopologyValue { get; private set; }
 
-		/// <container name="constructor">
+		/// <summary>
 		/// Topology constructor.
-		/// </container>
+		/// </summary>
 		public JobTopology(string topoName, string topoValue)
 		{
 			TopologyName = topoName;

@@ -19,9 +19,8 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
         private JobVariable _jobVar;
         private Type _mappingReturnType;
         private List<ValidationMessage> _validationMsg = new List<ValidationMessage>();
-        //save varialbe and column name pairs
+        //save variable and column name pairs
         private Dictionary<IVariable, string> _variableToColumnNameDictionary;
-        private Dictionary<IVariable, ColumnDefinition> _varialbleToColumMappingDictionary;
         //save variable and job variable pairs
         private Dictionary<IVariable, JobVariable> _expressionJobVarDictionary;
         private DbType _targetColumnType;

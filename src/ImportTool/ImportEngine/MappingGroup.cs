@@ -335,17 +335,16 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
             foreach (ADataRow dataRowSource in dtSource.Rows)
             {
                 // The count is checked before the row is mapped and raised after it.
-                if (CountLimit.HasValue && count >= CountLimit.GetValueOrDefault() && CountLimit.HasValue)
+                if (count >= CountLimit)
                 {
                     return;
                 }
                 ADataRow dataRowTarget = dataTableTarget.NewRow();
-                ADataRow dataRowSourceL = dataRowSource;
-                _primaryMapping?.Map(dataRowSourceL, dataRowTarget);
-                GeometryMapping?.Map(dataRowSourceL, dataRowTarget);
+                _primaryMapping?.Map(dataRowSource, dataRowTarget);
+                GeometryMapping?.Map(dataRowSource, dataRowTarget);
                 foreach (Mapping mapping in _mappings)
                 {
-                    mapping.Map(dataRowSourceL, dataRowTarget);
+                    mapping.Map(dataRowSource, dataRowTarget);
                 }
                 count++;
             }
@@ -398,7 +397,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                 {
                     // Stops the import once CountLimit rows have been written. Skipped rows do not
                     // count toward the limit.
-                    if (CountLimit.HasValue && count >= CountLimit.GetValueOrDefault() && CountLimit.HasValue)
+                    if (count >= CountLimit)
                     {
                         return;
                     }
@@ -834,8 +833,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                 }
             }
 
-            List<Mapping> mappings = new List<Mapping>(_mappings);
-            foreach (Mapping mapping in mappings)
+            foreach (Mapping mapping in _mappings)
             {
                 if (!string.IsNullOrEmpty(mapping.SourceExpression))
                 {
@@ -1016,12 +1014,12 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                     ADataRow dataRowSource = dtTable.Rows[i];
                     // logcount starts at 1 and is raised on every check, so the loop stops after
                     // CountLimit rows.
-                    if (CountLimit.HasValue && logcount++ > CountLimit.GetValueOrDefault() && CountLimit.HasValue)
+                    if (logcount++ > CountLimit)
                     {
                         return;
                     }
                     w.Restart();
-                    GeometryMapping?.Validation(dataRowSource, (ADataRow) null);
+                    GeometryMapping?.Validation(dataRowSource, null);
                     validationTotalDuration += w.ElapsedMilliseconds;
                     //record the row that has been handled.
                     OnRowDataHandled(SourceTableName, i, totalRowCount);
@@ -1354,7 +1352,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                 for (int i = 0; i < totalRowCount; i++)
                 {
                     ADataRow dataRowSource = dtTable.Rows[i];
-                    if (CountLimit.HasValue && logcount++ > CountLimit.GetValueOrDefault() && CountLimit.HasValue)
+                    if (logcount++ > CountLimit)
                     {
                         return;
                     }

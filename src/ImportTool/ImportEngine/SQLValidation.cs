@@ -15,7 +15,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                 if (!string.IsNullOrEmpty(filterExp))
                 {
                     var view = new DataView(dt) {RowFilter = filterExp};
-                    var newTable = view.ToTable();
+                    view.ToTable();
                 }
             }
             catch (Exception ex)
@@ -59,7 +59,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                 if (!string.IsNullOrEmpty(sortExp))
                 {
                     var view = new DataView(dt) {Sort = sortExp};
-                    var newTable = view.ToTable();
+                    view.ToTable();
                 }
             }
             catch (Exception ex)
@@ -101,7 +101,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                 {
                     var view = new DataView(dt);
                     var distinctStr = MappingGroup.GetDistinctColumnNames(distinctExp);
-                    var newTable = view.ToTable(true, distinctStr);
+                    view.ToTable(true, distinctStr);
                 }
             }
             catch (Exception ex)

@@ -7,13 +7,6 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
     /// </summary>
     public class ValidationMessage
     {
-        #region Private Variables
-        /// <summary>
-        /// This field is never read; the Muids property keeps its own list.
-        /// </summary>
-        private List<string> _muids = new List<string>();
-        #endregion
-
         #region Public Constructors
         /// <summary>
         /// Initializes a new instance of the <see cref="ValidationMessage" /> class.
