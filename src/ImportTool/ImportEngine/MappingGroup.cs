@@ -588,7 +588,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
             if (_primaryMapping == null)
             {
                 //Now for import engine, if the user don't set the primary mapping,just ignore it and just insert new rows.
-                if ((isImporting && TransferMode != TransferMode.Append))
+                if (isImporting && TransferMode != TransferMode.Append)
                 {
                     throw new Exception("The primary key mapping is not specified.");
                 }
@@ -596,7 +596,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
             else
             {
                 // The primary mapping must target the MUID column, compared case-insensitively.
-                if ((_primaryMapping.TargetColumn.ToLower() != "MUID".ToLower()))
+                if (_primaryMapping.TargetColumn.ToLower() != "MUID".ToLower())
                 {
                     throw new Exception("The Amelia database primary key column is invalid.");
                 }
@@ -779,8 +779,8 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
             _validationMsg.Clear();
             // When geometry output is enabled the target table name may be empty. A source table
             // name is always required.
-            if (((!_converter.GeometryEnable && string.IsNullOrEmpty(TargetTableName)) ||
-                 string.IsNullOrEmpty(SourceTableName)))
+            if ((!_converter.GeometryEnable && string.IsNullOrEmpty(TargetTableName)) ||
+                 string.IsNullOrEmpty(SourceTableName))
             {
                 _validationMsg.Add(new ValidationMessage(MsgPriority.Error,
                     Resources.MappingGroup_SourceOrTarget_Table_Empty));
@@ -1166,7 +1166,7 @@ namespace LANNOLOR.Amelia.Tools.ImportTool.ImportEngine
                 List<string> fields = new List<string>();
                 // For geometry tables the coordinate names and "geometry" count as valid targets
                 // even though they are not real table columns.
-                if ((targetTable is IMUGeomTable))
+                if (targetTable is IMUGeomTable)
                 {
                     if (FunctionHelper.IsPointGeoTable(targetTable.TableName))
                     {
